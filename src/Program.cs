@@ -464,13 +464,13 @@ internal static class Program
              + "Runs on this machine; connects only to the configured Laserfiche API Server.");
         switch (lic.Status)
         {
-            case LicenseStatus.Active:
-                // Active and Expiring are taken to always carry a Payload; the project part
+            case LicenseStatus.Valid:
+                // Valid and ExpiringSoon are taken to always carry a Payload; the project part
                 // appears only when it is non-empty.
                 Log.Info($"Licensed to {lic.Payload!.Licensee}{(lic.Payload.Project is { Length: > 0 } p ? " for " + p : "")}; "
                      + $"valid until {lic.Payload.ExpiresUtc:yyyy-MM-dd} ({lic.DaysLeft} days).");
                 break;
-            case LicenseStatus.Expiring:
+            case LicenseStatus.ExpiringSoon:
                 Log.Warn($"License for {lic.Payload!.Licensee} expires {lic.Payload.ExpiresUtc:yyyy-MM-dd}: "
                      + $"{lic.DaysLeft} day(s) left. Contact Example Software Ltd to renew.");
                 break;

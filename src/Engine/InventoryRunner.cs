@@ -602,7 +602,7 @@ public sealed class InventoryRunner
                 }, _cfg, "list " + path, ct);
                 return null;
             }
-            catch (SourceException ex) when (ex.Kind is ErrorKind.Timeout or ErrorKind.Network or ErrorKind.Unclassified)
+            catch (SourceException ex) when (ex.Kind is ErrorKind.Timeout or ErrorKind.Unreachable or ErrorKind.Unclassified)
             {
                 string message = ex.Outage
                     ? ex.Message + " (while listing " + path + ")"

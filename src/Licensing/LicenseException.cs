@@ -19,7 +19,7 @@ public sealed class LicenseException : Exception
 public sealed class LicenseState
 {
     /// <summary>
-    /// CanStart allows Ok and Grace only. HardStopUtc is expiry plus GraceDays, with a negative
+    /// CanStart allows Valid and ExpiringSoon (the warning period before expiry) only. HardStopUtc is expiry plus GraceDays, with a negative
     /// value counted as 0. DaysLeft rounds up and is read afresh on each call: 1.2 days gives 2,
     /// and -0.5 gives 0.
     /// </summary>
@@ -38,7 +38,7 @@ public sealed class LicenseState
     public string MachineId { get; init; } = "";
 
     /// <summary>Whether startup may go ahead (running normally or in its grace period)</summary>
-    public bool CanStart => Status is LicenseStatus.Ok or LicenseStatus.Grace;
+    public bool CanStart => Status is LicenseStatus.Valid or LicenseStatus.ExpiringSoon;
 
     /// <summary>
     /// The last moment work is allowed: the end of the grace period after the key expires.

@@ -1,0 +1,4 @@
+namespace LfExport.Licensing;
+
+/// <summary>What <see cref="LicenseGate.Evaluate"/> found.</summary>
+public enum LicenseStatus { Valid, ExpiringSoon, Expired, NotYetValid, Missing, Invalid, WrongMachine, ClockRollback, NoKeyInBuild }
