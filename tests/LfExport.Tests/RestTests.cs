@@ -90,6 +90,30 @@ public class RestTests : IClassFixture<StubServer>
     }
 
     [Fact]
+    public async Task ExportTakesFilesPagesAndTheBackgroundTask()
+    {
+        using var h = _stub.Harness();
+        Assert.Equal(Exit.Partial, await Run(h, "inventory"));
+        Assert.Equal(Exit.Partial, await Run(h, "export"));
+        var results = Workspace.ReadJsonl<ExportResult>(h.Ws.ResultsPath).ToDictionary(r => r.Id);
+        Assert.Equal((ResultStatus.Exported, ExportPart.Edoc, 48_213L), (results[100].Status, results[100].Part, results[100].Bytes));
+        Assert.Equal((ResultStatus.Exported, ExportPart.Image, "pdf"), (results[102].Status, results[102].Part, results[102].Ext));
+        Assert.True(results[103].Async);
+        Assert.Equal(ResultStatus.Exported, results[103].Status);
+        Assert.Equal(ResultStatus.AccessDenied, results[401].Status);
+    }
+
+    [Fact]
+    public async Task VersionOneExportsTheElectronicFile()
+    {
+        using var h = _stub.Harness("v1");
+        await Run(h, "inventory");
+        await Run(h, "export");
+        var r = Workspace.ReadJsonl<ExportResult>(h.Ws.ResultsPath).Single(x => x.Id == 403);
+        Assert.Equal((ResultStatus.Exported, 777L), (r.Status, r.Bytes));
+    }
+
+    [Fact]
     public async Task AWrongPasswordIsASignInFailure()
     {
         using var h = _stub.Harness();
