@@ -1,4 +1,5 @@
 using LfExport.Licensing;
+using LfExport.Sources;
 
 namespace LfExport.Engine;
 
@@ -16,9 +17,77 @@ public sealed class StatusRow
     public long Bytes { get; set; }
 }
 
-// Placeholder until issue 5 (Status and the result index cache) lands.
+/// <summary>Progress by top folder: the status command and the dashboard's overview.</summary>
 public static class StatusReport
 {
-    public static List<StatusRow> Rows(Workspace ws, bool hashContent) => throw new NotImplementedException("StatusReport: issue 5.");
-    public static int Run(Workspace ws, LicenseState license) => throw new NotImplementedException("StatusReport: issue 5.");
+    /// <summary>One row per top folder. With <paramref name="hashContent"/> every inventoried document is looked up
+    /// in the result index; without it (the dashboard's poll) the counts in tops.json and the index are used.</summary>
+    public static List<StatusRow> Rows(Workspace ws, bool hashContent)
+    {
+        var tops = ws.LoadTops();
+        var rows = new List<StatusRow>();
+        if (tops.Count == 0) return rows;
+        var index = ResultIndex.Load(ws.ResultsPath, ws.ResultIndexPath);
+        foreach (var t in tops)
+        {
+            var row = new StatusRow { Index = t.Index, Name = t.Name, Inventory = t.Status, Folders = t.Folders };
+            if (!hashContent)
+            {
+                var c = index.Counts(t.Index);
+                row.Documents = t.Documents;
+                row.Exported = c.Exported;
+                row.Issues = c.Issues;
+                row.Bytes = c.Bytes;
+                // Skipped rows are shortcuts, not documents, so they do not make a document done.
+                row.ToDo = Math.Max(0, t.Documents - c.Exported - c.Empty - c.Issues);
+            }
+            else
+                foreach (var e in ws.ReadInventory(t.Index))
+                {
+                    if (e.Kind != EntryKind.Document) continue;
+                    row.Documents++;
+                    if (!index.TryGetValue(e.Id, out var r)) row.ToDo++;
+                    else if (r.Status == ResultStatus.Exported) { row.Exported++; row.Bytes += r.Bytes; }
+                    else if (Reclassifier.IsFailure(r.Status)) row.Issues++;
+                    else if (r.Status != ResultStatus.Empty) row.ToDo++;
+                }
+            rows.Add(row);
+        }
+        return rows;
+    }
+
+    public static int Run(Workspace ws, LicenseState license)
+    {
+        var rows = Rows(ws, hashContent: true);
+        Console.WriteLine("Output folder: " + ws.Root);
+        if (rows.Count == 0)
+            Console.WriteLine("No inventory yet: run 'lfexport inventory' (or 'lfexport run') first.");
+        else
+        {
+            const string F = "{0,4} {1,-30} {2,-14} {3,9} {4,11} {5,11} {6,9} {7,11} {8,10}";
+            Console.WriteLine(string.Format(F, "#", "Top folder", "Inventory", "Folders", "Documents", "Exported", "Issues", "To do", "GB"));
+            foreach (var r in rows)
+                Console.WriteLine(string.Format(F, r.Index.ToString("D3"), r.Name.Length > 30 ? r.Name[..29] + "~" : r.Name,
+                    r.Inventory, r.Folders.ToString("N0"), r.Documents.ToString("N0"), r.Exported.ToString("N0"),
+                    r.Issues.ToString("N0"), r.ToDo.ToString("N0"), Gb(r.Bytes)));
+            Console.WriteLine(string.Format(F, "", "Total", "", rows.Sum(r => r.Folders).ToString("N0"),
+                rows.Sum(r => r.Documents).ToString("N0"), rows.Sum(r => r.Exported).ToString("N0"),
+                rows.Sum(r => r.Issues).ToString("N0"), rows.Sum(r => r.ToDo).ToString("N0"), Gb(rows.Sum(r => r.Bytes))));
+        }
+
+        Console.WriteLine();
+        var p = license.Payload;
+        Console.WriteLine($"License: {license.Status}" + (p is null ? "" : $", {p.Licensee} ({p.LicenseId}), expires {p.ExpiresUtc:yyyy-MM-dd}"));
+        if (!string.IsNullOrEmpty(license.Message)) Console.WriteLine("  " + license.Message);
+
+        Console.WriteLine();
+        var rules = ErrorRules.Current.Rules;
+        Console.WriteLine($"Error rules in force: {rules.Count}");
+        foreach (var rule in rules)
+            Console.WriteLine($"  {rule.Name,-28} {rule.Kind,-14} {rule.Source}");
+        return 0;
+    }
+
+    // Bytes are divided by 2^30, as in the run summary.
+    private static string Gb(long bytes) => (bytes / (double)(1 << 30)).ToString("N2");
 }
