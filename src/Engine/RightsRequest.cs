@@ -54,14 +54,15 @@ public sealed class RightsRequest
         {
             if (shown >= MaxRows) break;
             sb.Append("<h2>").Append(H(g.Key)).Append("</h2><table class=\"grid list\"><thead><tr>");
-            sb.Append("<th class=\"l\" style=\"width:90px\">Entry ID</th><th class=\"l\" style=\"width:90px\">Type</th><th class=\"l\">Laserfiche path</th>")
+            sb.Append("<th class=\"l\" style=\"width:90px\">Entry ID</th><th class=\"l\" style=\"width:90px\">Type</th><th class=\"l\">Name</th>")
               .Append("<th class=\"l\">Rights to grant</th><th class=\"l\" style=\"width:30%\">Server error</th>");
             sb.Append("</tr></thead><tbody>");
             foreach (var i in g.Take(MaxRows - shown))
             {
                 shown++;
                 sb.Append("<tr>");
-                foreach (var cell in new[] { i.Id.ToString(), i.Type, i.Path, i.Type == "Folder" ? FolderRights : DocumentRights, i.Error })
+                // The heading names the folder; the row names the entry in it.
+                foreach (var cell in new[] { i.Id.ToString(), i.Type, i.Path[(i.Path.LastIndexOf('\\') + 1)..], i.Type == "Folder" ? FolderRights : DocumentRights, i.Error })
                     sb.Append("<td class=\"l\">").Append(H(cell)).Append("</td>");
                 sb.Append("</tr>");
             }
