@@ -69,12 +69,13 @@ public sealed class Reclassifier
         JsonlAppender? out_ = null;
         try
         {
-            using var lr = new LineReader(_ws.ResultsPath);
+            // No failure to read again (results.jsonl may not exist yet): the file is not opened.
+            using var lr = failed.Length == 0 ? null : new LineReader(_ws.ResultsPath);
             for (int i = 0; i < failed.Length; i++)
             {
                 // Cancellation is checked once every 4096 documents.
                 if ((i & 4095) == 0) ct.ThrowIfCancellationRequested();
-                var line = lr.At(failed[i]);
+                var line = lr!.At(failed[i]);
                 ExportResult? r;
                 try { r = JsonSerializer.Deserialize<ExportResult>(line, JsonOpts.Compact); } catch (JsonException) { continue; }
                 // The full record is filtered again with the same rule as the first pass.

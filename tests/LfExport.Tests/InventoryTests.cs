@@ -50,7 +50,8 @@ public class InventoryTests
     {
         using var h = new Harness();
         var ws = h.Ws;
-        ws.Ensure();
+        // Before any export there is nothing to reclassify.
+        Assert.Equal(Exit.Success, await h.Run("reclassify"));
         File.WriteAllLines(ws.ResultsPath, [
             """{"id":10,"top":1,"s":"Unclassified","err":"export 10: the scanner ate the page"}""",
             """{"id":11,"top":1,"s":"Exported","b":5}""",
