@@ -34,12 +34,12 @@ public sealed class Harness : IDisposable
     };
 
     /// <summary>Runs a command as Program hands it on, behind the license check.</summary>
-    public Task<int> Run(string cmd, CommandOptions? o = null, LicenseState? lic = null, CancellationToken ct = default)
+    public Task<int> Run(string cmd, CommandOptions? o = null, LicenseState? lic = null, CancellationToken ct = default, string password = "secret")
     {
         var cfg = Cfg;
         var ws = new Workspace(cfg.OutputRoot);
         ws.Ensure();
-        return Commands.ExecuteAsync(cmd, o ?? new CommandOptions(), cfg, ws, lic ?? License(), () => "secret", ct);
+        return Commands.ExecuteAsync(cmd, o ?? new CommandOptions(), cfg, ws, lic ?? License(), () => password, ct);
     }
 
     /// <summary>Runs the program itself as a user does; returns its exit code and what it printed.</summary>

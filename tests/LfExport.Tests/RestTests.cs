@@ -57,19 +57,11 @@ public class RestTests : IClassFixture<StubServer>
     private readonly StubServer _stub;
     public RestTests(StubServer stub) => _stub = stub;
 
-    private static Task<int> Run(Harness h, string cmd, string password = Password)
-    {
-        var cfg = h.Cfg;
-        var ws = new Workspace(cfg.OutputRoot);
-        ws.Ensure();
-        return Commands.ExecuteAsync(cmd, new CommandOptions(), cfg, ws, Harness.License(), () => password, default);
-    }
-
     [Fact]
     public async Task ProbeSignsInListsAndExportsTheSample()
     {
         using var h = _stub.Harness();
-        Assert.Equal(Exit.Success, await Run(h, "probe"));
+        Assert.Equal(Exit.Success, await h.Run("probe", password: Password));
         var probe = Path.Combine(h.Ws.Root, "probe");
         Assert.Contains("\"Repository\"", File.ReadAllText(Path.Combine(probe, "start_entry.json")));
         Assert.Equal(48_213, new FileInfo(Path.Combine(probe, "100.pdf")).Length);
@@ -79,7 +71,7 @@ public class RestTests : IClassFixture<StubServer>
     public async Task InventoryPagesThroughFoldersAndRecordsTheRefusedOne()
     {
         using var h = _stub.Harness();
-        Assert.Equal(Exit.Partial, await Run(h, "inventory"));
+        Assert.Equal(Exit.Partial, await h.Run("inventory", password: Password));
         var ws = h.Ws;
         var tops = ws.LoadTops();
         // Invoices holds 25 documents: three pages of ten.
@@ -93,8 +85,8 @@ public class RestTests : IClassFixture<StubServer>
     public async Task ExportTakesFilesPagesAndTheBackgroundTask()
     {
         using var h = _stub.Harness();
-        Assert.Equal(Exit.Partial, await Run(h, "inventory"));
-        Assert.Equal(Exit.Partial, await Run(h, "export"));
+        Assert.Equal(Exit.Partial, await h.Run("inventory", password: Password));
+        Assert.Equal(Exit.Partial, await h.Run("export", password: Password));
         var results = Workspace.ReadJsonl<ExportResult>(h.Ws.ResultsPath).ToDictionary(r => r.Id);
         Assert.Equal((ResultStatus.Exported, ExportPart.Edoc, 48_213L), (results[100].Status, results[100].Part, results[100].Bytes));
         Assert.Equal((ResultStatus.Exported, ExportPart.Image, "pdf"), (results[102].Status, results[102].Part, results[102].Ext));
@@ -107,8 +99,8 @@ public class RestTests : IClassFixture<StubServer>
     public async Task VersionOneExportsTheElectronicFile()
     {
         using var h = _stub.Harness("v1");
-        await Run(h, "inventory");
-        await Run(h, "export");
+        await h.Run("inventory", password: Password);
+        await h.Run("export", password: Password);
         var r = Workspace.ReadJsonl<ExportResult>(h.Ws.ResultsPath).Single(x => x.Id == 403);
         Assert.Equal((ResultStatus.Exported, 777L), (r.Status, r.Bytes));
     }
@@ -117,7 +109,7 @@ public class RestTests : IClassFixture<StubServer>
     public async Task AWrongPasswordIsASignInFailure()
     {
         using var h = _stub.Harness();
-        Assert.Equal(Exit.HardFailure, await Run(h, "probe", "wrong"));
+        Assert.Equal(Exit.HardFailure, await h.Run("probe", password: "wrong"));
         Assert.False(File.Exists(Path.Combine(h.Ws.Root, "probe", "start_entry.json")));
     }
 }
