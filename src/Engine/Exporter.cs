@@ -248,7 +248,7 @@ public sealed class Exporter
         {
             var format = tiff ? "TIFF" : _cfg.ImageFormat;
             var ext = ExportRules.Extension(e, part, format);
-            var dir = Path.Combine(_ws.FilesDir, top.Index.ToString("D3"), (e.Id / 1000).ToString("D3"));
+            var dir = _ws.ExportDir(top.Index, e.Id);
             var final = Path.Combine(dir, $"{e.Id}.{ext}");
             var partial = final + ".part";
             var rel = Path.GetRelativePath(_ws.Root, partial);
@@ -305,10 +305,13 @@ public sealed class Exporter
 
     /// <summary>The .part file a source writes into: hashed and counted as written; a failed
     /// write comes out as a LocalIOException, as the sources expect.</summary>
-    private sealed class HashingFile(string path) : Stream
+    private sealed class HashingFile : Stream
     {
-        private readonly FileStream _fs = new(path, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16, true);
+        private readonly FileStream _fs;
         private IncrementalHash _hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+
+        public HashingFile(string path) => _fs = new(path, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16, true);
+
         public long Bytes { get; private set; }
 
         public string Sha256() => Convert.ToHexStringLower(_hash.GetHashAndReset());

@@ -118,7 +118,6 @@ public sealed class Reconciler
                 var files = _verify ? FileCheck.Run(_ws.Root, top.Index, _index, _cfg.Parallelism, ct) : null;
                 using var map = _map ? new CsvFile(mapDir, $"top_{top.Index:D3}", rows, "Entry ID", "Exported file", "Target folder", "Target file name",
                     "Over limit", "Laserfiche path", "Template", "Creator", "Created (UTC)", "Modified (UTC)", "Tags", "Fields") : null;
-                var onDisk = _map ? ExportedDirs(top.Index) : null;
                 var taken = new HashSet<long>();
 
                 foreach (var e in _ws.ReadInventory(top.Index))
@@ -142,7 +141,7 @@ public sealed class Reconciler
                             {
                                 t.Exported++; t.Bytes += r.Bytes;
                                 if (r.TiffFallback) _report.TiffFallbacks++;
-                                if (map is not null) MapRow(map, onDisk!, taken, e, r);
+                                if (map is not null) MapRow(map, taken, e, r);
                                 break;
                             }
                             string? why = r.Error;
@@ -209,10 +208,11 @@ public sealed class Reconciler
 
     /// <summary>One exported document's line in the import map: where it goes in SharePoint, under
     /// a name that fits, with the metadata the exporter wrote.</summary>
-    private void MapRow(CsvFile map, Dictionary<int, string> onDisk, HashSet<long> taken, LfEntry e, ResultInfo r)
+    private void MapRow(CsvFile map, HashSet<long> taken, LfEntry e, ResultInfo r)
     {
-        if (!onDisk.TryGetValue(e.Id, out var dir)) return;     // not on disk (a --quick reconcile)
         var ext = r.Ext ?? "bin";
+        var dir = _ws.ExportDir(e.Top, e.Id);
+        if (!File.Exists(Path.Combine(dir, $"{e.Id}.{ext}"))) return;     // not on disk (a --quick reconcile)
         var lfFolder = e.Path[..Math.Max(0, e.Path.LastIndexOf('\\'))];
         var stem = SpName.Segment(e.Name);
         _paths.Plan(lfFolder, stem + "." + ext);
@@ -235,22 +235,6 @@ public sealed class Reconciler
         static long Key(string folder, string name) =>
             ((long)string.GetHashCode(folder, StringComparison.OrdinalIgnoreCase) << 32) | (uint)string.GetHashCode(name, StringComparison.OrdinalIgnoreCase);
         static string? Utc(DateTimeOffset? d) => d?.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-    }
-
-    /// <summary>The folder each exported file of a top lies in: the exporter picks the bucket, so it is read from disk.</summary>
-    private Dictionary<int, string> ExportedDirs(int top)
-    {
-        var dirs = new Dictionary<int, string>();
-        var root = Path.Combine(_ws.FilesDir, top.ToString("D3"));
-        if (!Directory.Exists(root)) return dirs;
-        foreach (var dir in Directory.EnumerateDirectories(root))
-            foreach (var file in Directory.EnumerateFiles(dir))
-            {
-                var name = Path.GetFileName(file);
-                var dot = name.IndexOf('.');
-                if (dot > 0 && int.TryParse(name.AsSpan(0, dot), out var id) && !name.EndsWith(".part", StringComparison.OrdinalIgnoreCase)) dirs[id] = dir;
-            }
-        return dirs;
     }
 
     /// <summary>The tags and fields of {id}.metadata.json, as "tag; tag" and "Field=value, value; ...".</summary>

@@ -10,7 +10,6 @@ namespace LfExport.Engine;
 /// </summary>
 public sealed class RightsRequest
 {
-    private const int MaxRows = 300;   // the HTML lists the head; the CSV has every item
     private const string FolderRights = "Browse and Read on the folder, its subfolders and documents";
     private const string DocumentRights = "Read";
 
@@ -49,15 +48,16 @@ public sealed class RightsRequest
           .Append("<li><b>Read</b> on each document listed;</li>")
           .Append("<li><b>Bypass Browse</b> where a folder on the way is hidden from the account, so it reaches the items inside without browsing the folders above them.</li></ul>")
           .Append("<p>Then the operator runs <code>lfexport inventory --retry-failed</code> (for the folders) and <code>lfexport export --retry-failed</code>.</p>");
+        // The HTML lists the head; the CSV has every item.
         var shown = 0;
         foreach (var g in Ordered().GroupBy(i => i.Folder, StringComparer.OrdinalIgnoreCase))
         {
-            if (shown >= MaxRows) break;
+            if (shown >= HtmlReport.MaxRows) break;
             sb.Append("<h2>").Append(H(g.Key)).Append("</h2><table class=\"grid list\"><thead><tr>");
             sb.Append("<th class=\"l\" style=\"width:90px\">Entry ID</th><th class=\"l\" style=\"width:90px\">Type</th><th class=\"l\">Name</th>")
               .Append("<th class=\"l\">Rights to grant</th><th class=\"l\" style=\"width:30%\">Server error</th>");
             sb.Append("</tr></thead><tbody>");
-            foreach (var i in g.Take(MaxRows - shown))
+            foreach (var i in g.Take(HtmlReport.MaxRows - shown))
             {
                 shown++;
                 sb.Append("<tr>");

@@ -38,18 +38,18 @@ public static class StatusReport
                 row.Exported = c.Exported;
                 row.Issues = c.Issues;
                 row.Bytes = c.Bytes;
-                // Skipped rows are shortcuts, not documents, so they do not make a document done.
-                row.ToDo = Math.Max(0, t.Documents - c.Exported - c.Empty - c.Issues);
+                // Every entry but a folder gets a result (shortcuts and other entries Skipped), so each is to do until then.
+                row.ToDo = Math.Max(0, t.Documents + t.Shortcuts - c.WithResult);
             }
             else
                 foreach (var e in ws.ReadInventory(t.Index))
                 {
-                    if (e.Kind != EntryKind.Document) continue;
-                    row.Documents++;
+                    if (e.Kind == EntryKind.Folder) continue;
+                    if (e.Kind != EntryKind.Shortcut) row.Documents++;
                     if (!index.TryGetValue(e.Id, out var r)) row.ToDo++;
                     else if (r.Status == ResultStatus.Exported) { row.Exported++; row.Bytes += r.Bytes; }
                     else if (Reclassifier.IsFailure(r.Status)) row.Issues++;
-                    else if (r.Status != ResultStatus.Empty) row.ToDo++;
+                    else if (r.Status is not (ResultStatus.Empty or ResultStatus.Skipped)) row.ToDo++;
                 }
             rows.Add(row);
         }

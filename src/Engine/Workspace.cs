@@ -26,6 +26,8 @@ public sealed class Workspace
 
     public string InventoryFile(int top) => Path.Combine(ManifestDir, $"inventory_{top:D3}.jsonl");
     public string FolderErrorsFile(int top) => Path.Combine(ManifestDir, $"folder_errors_{top:D3}.jsonl");
+    /// <summary>The folder a document's exported file and metadata go in: files/{top}/{id/1000}.</summary>
+    public string ExportDir(int top, int id) => Path.Combine(FilesDir, top.ToString("D3"), (id / 1000).ToString("D3"));
 
     public void Ensure()
     {

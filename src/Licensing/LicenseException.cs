@@ -19,9 +19,9 @@ public sealed class LicenseException : Exception
 public sealed class LicenseState
 {
     /// <summary>
-    /// CanStart allows Valid and ExpiringSoon (the warning period before expiry) only. HardStopUtc is expiry plus GraceDays, with a negative
-    /// value counted as 0. DaysLeft rounds up and is read afresh on each call: 1.2 days gives 2,
-    /// and -0.5 gives 0.
+    /// CanStart allows Valid and ExpiringSoon (the warning period before expiry) only. HardStopUtc
+    /// is expiry plus GraceDays, with a negative value counted as 0. DaysLeft rounds up and is read
+    /// afresh on each call: 1.2 days gives 2, and -0.5 gives 0.
     /// </summary>
     public LicenseStatus Status { get; init; }
 
@@ -37,7 +37,7 @@ public sealed class LicenseState
     /// <summary>The identifier this machine shows a vendor; empty when there is nothing to show yet</summary>
     public string MachineId { get; init; } = "";
 
-    /// <summary>Whether startup may go ahead (running normally or in its grace period)</summary>
+    /// <summary>Whether startup may go ahead (valid, or in the warning period before expiry)</summary>
     public bool CanStart => Status is LicenseStatus.Valid or LicenseStatus.ExpiringSoon;
 
     /// <summary>

@@ -9,7 +9,7 @@ public static partial class Dashboard
     // it in the background at most this often.
     static readonly TimeSpan ScheduleTtl = TimeSpan.FromMinutes(1);
 
-    /// <summary>The scheduled task for /api/state: the cached Query() result with its Describe() text.</summary>
+    /// <summary>The scheduled task for /api/state: the Describe() text and error of the cached Query() result.</summary>
     static object ScheduleView()
     {
         ScheduleInfo? info;
@@ -27,7 +27,7 @@ public static partial class Dashboard
             {
                 ScheduleInfo read;
                 try { read = ScheduledTask.Query(); }
-                catch (Exception ex) { read = new ScheduleInfo { Available = OperatingSystem.IsWindows(), Error = ex.Message }; }
+                catch (Exception ex) { read = new ScheduleInfo { Available = ScheduledTask.Available, Error = ex.Message }; }
                 lock (Gate)
                 {
                     // An install or remove from the page while this query ran already set the
@@ -37,10 +37,6 @@ public static partial class Dashboard
                 }
             });
         if (info == null) return new { loading = true, text = "Reading the scheduled task..." };
-        return new
-        {
-            info.Available, info.Installed, info.StartTime, info.Until, info.Command, info.User, info.LogonMode, info.Error,
-            text = info.Describe(),
-        };
+        return new { text = info.Describe(), error = info.Error };
     }
 }

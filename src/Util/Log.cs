@@ -10,7 +10,7 @@ public static class Log
     // The dashboard's live log shows the latest lines only.
     private const int RecentLines = 300;
     private static readonly object Gate = new();
-    private static readonly Queue<object> _recent = new();
+    private static readonly Queue<object> Latest = new();
     private static StreamWriter? _file;
     private static string? _path;
     private static bool _locked;
@@ -32,8 +32,8 @@ public static class Log
             if (!debug || Verbose)
             {
                 Console.WriteLine(line);
-                _recent.Enqueue(new { time, level, text });
-                if (_recent.Count > RecentLines) _recent.Dequeue();
+                Latest.Enqueue(new { time, level, text });
+                if (Latest.Count > RecentLines) Latest.Dequeue();
             }
             // A failing log file must not stop the run: the line is on the console already.
             try { _file?.WriteLine(DateTime.Now.ToString("yyyy-MM-dd ") + line); } catch (IOException) { }
@@ -87,6 +87,6 @@ public static class Log
     /// <summary>The latest lines (time, level, text), oldest first.</summary>
     public static object[] Recent()
     {
-        lock (Gate) return _recent.ToArray();
+        lock (Gate) return Latest.ToArray();
     }
 }

@@ -41,8 +41,10 @@ public class DashboardTests
 
         Assert.Contains("\"ok\":true", await Post("/api/start", "{\"command\":\"status\"}"));
         JsonElement p;
+        var deadline = DateTime.UtcNow.AddSeconds(30);
         do
         {
+            Assert.True(DateTime.UtcNow < deadline, "status did not finish");
             await Task.Delay(100);
             p = JsonDocument.Parse(await http.GetStringAsync("/api/state")).RootElement.GetProperty("progress");
         } while (p.GetProperty("running").GetBoolean() || p.GetProperty("command").GetString() != "status");

@@ -94,6 +94,18 @@ public class ExportTests
     }
 
     [Fact]
+    public async Task RunUntilPausesAtTheEndOfTheWindowAndTheNextRunContinues()
+    {
+        using var h = new Harness(mock: "\"ExportDelayMs\": 40");
+        await h.Run("inventory");
+        var ws = h.Ws;
+        Assert.Equal(Exit.Paused, await h.Run("run", new CommandOptions { StopAt = DateTime.Now.AddMilliseconds(400) }));
+        Assert.InRange(Results(ws).Count, 1, Entries(ws).Count - 1);
+        await h.Run("run");
+        Assert.Equal(Entries(ws).Keys.Order(), Results(ws).Select(r => r.Id).Order());
+    }
+
+    [Fact]
     public async Task ExportRefusesToStartPastTheLicenseOrWithoutSpace()
     {
         using var h = new Harness();
@@ -122,6 +134,8 @@ public class ExportTests
         Assert.Contains(again, r => !first.ContainsKey(r.Id));
         Assert.Contains(again, r => first.ContainsKey(r.Id));
         Assert.All(again, r => Assert.True(!first.TryGetValue(r.Id, out var f) || f.Modified != r.Modified));
-        Assert.NotEmpty(Workspace.ReadJsonl<DeletedRecord>(ws.DeletedPath));
+        var deleted = Workspace.ReadJsonl<DeletedRecord>(ws.DeletedPath).Select(d => d.Id.ToString()).Order().ToList();
+        Assert.NotEmpty(deleted);
+        Assert.Equal(deleted, ReconcileTests.Csv(Path.Combine(ReconcileTests.Latest(ws), "deleted_in_laserfiche.csv")).Select(r => r[0]).Order());
     }
 }

@@ -26,9 +26,14 @@ public class InventoryTests
         var before = File.GetLastWriteTimeUtc(ws.InventoryFile(1));
         Assert.Equal(Exit.Success, await h.Run("inventory"));
         Assert.Equal(before, File.GetLastWriteTimeUtc(ws.InventoryFile(1)));
+        // Only the tops listed with errors (1 and 3) are listed again.
+        DateTime[] Written() => tops.Select(t => File.GetLastWriteTimeUtc(ws.InventoryFile(t.Index))).ToArray();
+        var listed = Written();
+        Assert.Equal(Exit.Partial, await h.Run("inventory", new CommandOptions { RetryFailed = true }));
+        Assert.Equal([true, false, true], Written().Zip(listed, (now, then) => now > then));
 
         Assert.Equal(Exit.Partial, await h.Run("inventory", new CommandOptions { Refresh = true }));
-        Assert.True(File.GetLastWriteTimeUtc(ws.InventoryFile(1)) > before);
+        Assert.True(File.GetLastWriteTimeUtc(ws.InventoryFile(2)) > listed[1]);
     }
 
     [Fact]

@@ -10,9 +10,9 @@ public class ReconcileTests
     private static readonly string[] Lists = ["reconcile_by_folder", "not_exported", "access_denied", "long_paths", "folder_aliases",
         "distinct_errors", "shortcuts", "deleted_in_laserfiche", "other_entries"];
 
-    private static string Latest(Workspace ws) => Directory.GetDirectories(ws.ReportsDir).Order(StringComparer.Ordinal).Last();
+    internal static string Latest(Workspace ws) => Directory.GetDirectories(ws.ReportsDir).Order(StringComparer.Ordinal).Last();
 
-    private static List<string[]> Csv(string path) => File.ReadAllLines(path).Skip(1)
+    internal static List<string[]> Csv(string path) => File.ReadAllLines(path).Skip(1)
         .Select(l => Regex.Matches(l, "(?<=^|,)(\"(?:[^\"]|\"\")*\"|[^,]*)").Select(m => m.Value.Trim('"').Replace("\"\"", "\"")).ToArray()).ToList();
 
     private static List<ExportResult> Results(Workspace ws) => Workspace.ReadJsonl<ExportResult>(ws.ResultsPath).ToList();
@@ -39,7 +39,8 @@ public class ReconcileTests
     [Fact]
     public async Task ReconcileFindsFilesMissingOnDiskAndRetryExportsThem()
     {
-        using var h = new Harness();
+        // A top without a restricted folder, and no export failures: once repaired, nothing is left to do.
+        using var h = new Harness("\"IncludeTopFolders\": [\"Finance Records\"]", "\"FailureRate\": 0, \"DeniedRate\": 0, \"OddRate\": 0");
         await h.Run("run");
         var ws = h.Ws;
         var gone = Results(ws).Where(r => r.Status == ResultStatus.Exported).Take(2)
@@ -61,6 +62,7 @@ public class ReconcileTests
         await h.Run("export", new CommandOptions { RetryFailed = true });
         var again = Results(ws).GroupBy(r => r.Id).ToDictionary(g => g.Key.ToString(), g => g.Last());
         Assert.All(gone, f => Assert.Equal((ResultStatus.Exported, new FileInfo(f).Length), (again[Path.GetFileName(f).Split('.')[0]].Status, again[Path.GetFileName(f).Split('.')[0]].Bytes)));
+        Assert.Equal(Exit.Success, await h.Run("reconcile"));
     }
 
     [Fact]
@@ -85,17 +87,5 @@ public class ReconcileTests
         Assert.Equal(Results(ws).GroupBy(x => x.Id).Count(g => g.Last().Status == ResultStatus.Exported), rows.Count);
         Assert.Contains(rows, x => x[2].Contains("F0001"));
         Assert.All(rows, x => Assert.InRange(x[2].Length + 1 + x[3].Length, 1, 150));
-    }
-
-    [Fact]
-    public async Task DeltaReportsTheDocumentsRemovedInLaserfiche()
-    {
-        using var h = new Harness(mock: "\"Seed\": 3, \"Generation\": 1");
-        await h.Run("run");
-        File.WriteAllText(h.ConfigPath, File.ReadAllText(h.ConfigPath).Replace("\"Generation\": 1", "\"Generation\": 2"));
-        await h.Run("delta");
-        var deleted = Workspace.ReadJsonl<DeletedRecord>(h.Ws.DeletedPath).Select(d => d.Id.ToString()).Order().ToList();
-        Assert.NotEmpty(deleted);
-        Assert.Equal(deleted, Csv(Path.Combine(Latest(h.Ws), "deleted_in_laserfiche.csv")).Select(r => r[0]).Order());
     }
 }

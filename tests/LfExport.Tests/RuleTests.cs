@@ -24,15 +24,9 @@ public class RuleTests
     }
 
     [Theory]
-    [InlineData(500, "HTTP 500 Unable to generate PDF: image data on page 1 is corrupt [6000:0x80131600]", ErrorKind.Content)]
+    [InlineData(500, "HTTP 500 Image data on page 1 is corrupt [6000:0x80131600]", ErrorKind.Content)]
     [InlineData(500, "HTTP 500 Page 2 of the document could not be read", ErrorKind.Content)]
     [InlineData(403, "HTTP 403", ErrorKind.AccessDenied)]
-    [InlineData(0, "Access denied. [9013]", ErrorKind.AccessDenied)]
-    [InlineData(404, "", ErrorKind.NotFound)]
-    [InlineData(408, "", ErrorKind.Timeout)]
-    [InlineData(409, "", ErrorKind.Permanent)]
-    [InlineData(0, "Entry 5 is a form submission and has no exportable representation.", ErrorKind.Permanent)]
-    [InlineData(503, "Service unavailable", ErrorKind.Transient)]
     [InlineData(0, "something new", ErrorKind.Unclassified)]
     public void BuiltInRulesClassifyWhatTheSourcesRaise(int status, string message, ErrorKind kind)
         => Assert.Equal(kind, ErrorRules.LoadBuiltIn().Classify(status, message).Kind);

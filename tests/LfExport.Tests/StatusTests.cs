@@ -6,16 +6,21 @@ namespace LfExport.Tests;
 
 public class StatusTests
 {
-    /// <summary>Inventories the mock and records a result for three documents in four (exported, failed,
-    /// empty), the fourth left to do, and a skipped line for every shortcut.</summary>
+    /// <summary>Inventories the mock, adds an entry of another type to the first top, and records a result
+    /// for three documents in four (exported, failed, empty), the fourth left to do, and a skipped line for
+    /// every shortcut and other entry, as the exporter does.</summary>
     private static async Task<Workspace> Settled(Harness h)
     {
         await h.Run("inventory");
         var ws = h.Ws;
+        var tops = ws.LoadTops();
+        File.AppendAllLines(ws.InventoryFile(tops[0].Index), [$$"""{"id":999999,"k":"Unknown","n":"form","path":"x","top":{{tops[0].Index}}}"""]);
+        tops[0].Documents++;
+        ws.SaveTops(tops);
         var lines = new List<string>();
-        foreach (var t in ws.LoadTops())
+        foreach (var t in tops)
             foreach (var e in ws.ReadInventory(t.Index))
-                if (e.Kind == EntryKind.Shortcut) lines.Add($$"""{"id":{{e.Id}},"top":{{t.Index}},"s":"Skipped"}""");
+                if (e.Kind is EntryKind.Shortcut or EntryKind.Unknown) lines.Add($$"""{"id":{{e.Id}},"top":{{t.Index}},"s":"Skipped"}""");
                 else if (e.Kind == EntryKind.Document && e.Id % 4 != 0)
                     lines.Add($$"""{"id":{{e.Id}},"top":{{t.Index}},"s":"{{(e.Id % 4) switch { 1 => "Exported", 2 => "Failed", _ => "Empty" }}}","b":100,"err":"boom"}""");
         File.WriteAllLines(ws.ResultsPath, lines);
@@ -44,11 +49,13 @@ public class StatusTests
         (code, output) = await Status(h);
         Assert.Equal(0, code);
         foreach (var t in ws.LoadTops()) Assert.Contains($"{t.Index:D3} {t.Name}", output);
-        var exported = File.ReadLines(ws.ResultsPath).Count(l => l.Contains("Exported"));
-        Assert.Matches($@"Total\s.*\s{exported:N0}\s", output);
+        // Folders, Documents, Exported, Issues (the failed quarter) and To do (the quarter without a result).
+        var docs = ws.LoadTops().SelectMany(t => ws.ReadInventory(t.Index)).Where(e => e.Kind == EntryKind.Document).ToList();
+        long Quarter(int r) => docs.Count(e => e.Id % 4 == r);
+        Assert.Matches($@"Total\s+{ws.LoadTops().Sum(t => t.Folders):N0}\s+{docs.Count + 1:N0}\s+{Quarter(1):N0}\s+{Quarter(2):N0}\s+{Quarter(0):N0}\s", output);
         Assert.Contains("License: Valid, Test (T-1)", output);
         Assert.Matches(@"scanner\s+\w+\s+error_rules\.json", output);
-        Assert.Contains("built-in", output);
+        Assert.Matches(@"\n\s+access-denied\s+AccessDenied\s+built-in", output);
     }
 
     [Fact]
