@@ -141,7 +141,7 @@ public sealed class Reconciler
                             {
                                 t.Exported++; t.Bytes += r.Bytes;
                                 if (r.TiffFallback) _report.TiffFallbacks++;
-                                if (map is not null) MapRow(map, taken, e, r);
+                                if (map is not null) MapRow(map, taken, e, r, files);
                                 break;
                             }
                             string? why = r.Error;
@@ -208,11 +208,12 @@ public sealed class Reconciler
 
     /// <summary>One exported document's line in the import map: where it goes in SharePoint, under
     /// a name that fits, with the metadata the exporter wrote.</summary>
-    private void MapRow(CsvFile map, HashSet<long> taken, LfEntry e, ResultInfo r)
+    private void MapRow(CsvFile map, HashSet<long> taken, LfEntry e, ResultInfo r, FileCheck? files)
     {
         var ext = r.Ext ?? "bin";
         var dir = _ws.ExportDir(e.Top, e.Id);
-        if (!File.Exists(Path.Combine(dir, $"{e.Id}.{ext}"))) return;     // not on disk (a --quick reconcile)
+        // The file check already found it; a --quick reconcile looks for the file itself.
+        if (files is null && !File.Exists(Path.Combine(dir, $"{e.Id}.{ext}"))) return;
         var lfFolder = e.Path[..Math.Max(0, e.Path.LastIndexOf('\\'))];
         var stem = SpName.Segment(e.Name);
         _paths.Plan(lfFolder, stem + "." + ext);
