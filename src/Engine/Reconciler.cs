@@ -212,8 +212,9 @@ public sealed class Reconciler
     {
         var ext = r.Ext ?? "bin";
         var dir = _ws.ExportDir(e.Top, e.Id);
+        var file = Path.Combine(dir, $"{e.Id}.{ext}");
         // The file check already found it; a --quick reconcile looks for the file itself.
-        if (files is null && !File.Exists(Path.Combine(dir, $"{e.Id}.{ext}"))) return;
+        if (files is null && !File.Exists(file)) return;
         var lfFolder = e.Path[..Math.Max(0, e.Path.LastIndexOf('\\'))];
         var stem = SpName.Segment(e.Name);
         _paths.Plan(lfFolder, stem + "." + ext);
@@ -230,7 +231,7 @@ public sealed class Reconciler
         var over = !_paths.Fits(folder, name);
         if (over) _paths.NoteOverLimit();
         var (tags, fields) = Metadata(Path.Combine(dir, $"{e.Id}.metadata.json"));
-        map.Row(e.Id, Path.GetRelativePath(_ws.Root, Path.Combine(dir, $"{e.Id}.{ext}")), folder, name, over ? "Yes" : "",
+        map.Row(e.Id, Path.GetRelativePath(_ws.Root, file), folder, name, over ? "Yes" : "",
             e.Path, e.Template, e.Creator, Utc(e.Created), Utc(e.Modified), tags, fields);
 
         static long Key(string folder, string name) =>
