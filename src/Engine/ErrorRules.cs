@@ -111,8 +111,10 @@ public sealed class ErrorRules
             // These kinds are rejected because a rule must name an outcome a rule can produce.
             if (r.Kind is ErrorKind.None or ErrorKind.SignIn or ErrorKind.Unclassified)
                 throw new ConfigException($"{source}: rule \"{r.Name}\": kind must be AccessDenied, NotFound, Timeout, Transient, Content or Permanent.");
-            // Phrases are lowercased here so they agree with the lowercased message in Classify.
-            r.Phrases = r.Phrases.Select(p => p.ToLowerInvariant()).ToList();
+            // Phrases are lowercased here so they agree with the lowercased message in Classify. A
+            // blank phrase or code is dropped: its pattern would match almost any message.
+            r.Phrases = r.Phrases.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p.ToLowerInvariant()).ToList();
+            r.Codes = r.Codes.Where(c => !string.IsNullOrWhiteSpace(c)).ToList();
         }
         return file;
     }

@@ -130,8 +130,10 @@ public sealed class InflightRegistry : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
             // A buffer size of 1 keeps the stream from holding bytes back, so each write reaches
             // the operating system at once. FileShare.Read lets the journal be read while this run
-            // holds it.
-            _fs = new FileStream(_path, FileMode.Append, FileAccess.Write, FileShare.Read, bufferSize: 1);
+            // holds it. Not opened in Append mode, which refuses to cut the lines a previous run left,
+            // so Clear and Compact could never empty the file.
+            _fs = new FileStream(_path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read, bufferSize: 1);
+            _fs.Seek(0, SeekOrigin.End);
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {

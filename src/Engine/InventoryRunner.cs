@@ -208,7 +208,12 @@ public sealed class InventoryRunner
                 }
             }
 
-            foreach (var _ in Workspace.ReadJsonl<FolderError>(errorsPartial))
+            // Only the errors of folders with a marker stand: a folder without one is listed again
+            // and records its error anew.
+            var kept = Workspace.ReadJsonl<FolderError>(errorsPartial).Where(fe => walked.Contains(fe.Id)).ToList();
+            File.WriteAllLines(errorsPartial + ".tmp", kept.Select(fe => JsonSerializer.Serialize(fe, JsonOpts.Compact)));
+            File.Move(errorsPartial + ".tmp", errorsPartial, true);
+            foreach (var _ in kept)
                 errors++;
 
             // A fresh listing first writes the top folder's own entry. Without that entry the

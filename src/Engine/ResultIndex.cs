@@ -392,11 +392,12 @@ public sealed partial class ResultIndex
 
             // Pass one: the keys, in a packed set.
             var keys = new IdSet(ChunkSize);
-            long lines = 0;
+            long lines = 0, read = 0;
             using (var scan = new LineScanner(resultsPath, 0, ChunkSize))
                 while (scan.Next(out var span))
                     if (TryReadId(span, out var id))
                     {
+                        read = scan.CompleteEnd;
                         if (id < 0) continue;
                         keys.Add(id);
                         lines++;
@@ -412,10 +413,11 @@ public sealed partial class ResultIndex
             for (var c = 0; c < _recs.Length; c++) _recs[c] = new Packed[Math.Min(ChunkSize, _n - (c << ChunkShift))];
 
             // Pass two: the latest record for each key. Reading the file twice avoids holding the raw lines
-            // between passes.
+            // between passes. It stops where pass one stopped: a line appended since then is left to
+            // Refresh, which would otherwise start after it.
             using (var scan = new LineScanner(resultsPath, 0, ChunkSize))
             {
-                while (scan.Next(out var span))
+                while (scan.CompleteEnd < read && scan.Next(out var span))
                     if (span.Length != 0 && TryParse(span, out var line))
                     {
                         // Later lines overwrite earlier ones at the same slot, so the last line in
@@ -428,8 +430,7 @@ public sealed partial class ResultIndex
                                     line.Attempts, line.Tiff, line.Http, line.Rule, line.Local);
                             NoteError(line.Id, line.Status, line.Error);
                         }
-                        // Else: an id pass one did not collect (a negative one, or a line appended after
-                        // pass one had read past it); the line is left out.
+                        // Else: an id pass one did not collect (a negative one); the line is left out.
                     }
                 Covered = scan.CompleteEnd;
             }

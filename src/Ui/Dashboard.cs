@@ -816,7 +816,8 @@ public static partial class Dashboard
             catch (ConfigException ex) { return new { ok = false, error = ex.Message }; }
 
             var json = JsonSerializer.Serialize(cfg, JsonOpts.Pretty);
-            Directory.CreateDirectory(Path.GetDirectoryName(_configPath)!);
+            // The full path, so a bare file name still has a folder to create.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_configPath))!);
             // Written to a temporary file and then moved over the original, so an interrupted save
             // leaves the old config.json intact.
             var tmp = _configPath + ".tmp";

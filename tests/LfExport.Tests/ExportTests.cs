@@ -90,6 +90,8 @@ public class ExportTests
         File.AppendAllText(ws.InflightPath, Path.GetRelativePath(ws.Root, stale) + "\n");
         await h.Run("export");
         Assert.False(File.Exists(stale));
+        // The journal a previous run left is emptied: at the start, and again at the clean end.
+        Assert.Equal(0, new FileInfo(ws.InflightPath).Length);
         Assert.Equal(Entries(ws).Keys.Order(), Results(ws).Select(r => r.Id).Order());
     }
 

@@ -62,7 +62,8 @@ public class InventoryTests
             """{"id":11,"top":1,"s":"Exported","b":5}""",
         ]);
         File.WriteAllText(Path.Combine(h.Dir, "error_rules.json"), """
-            { "Rules": [ { "Name": "scanner", "Phrases": [ "scanner ate" ], "Kind": "Content", "ResolvedBy": "Laserfiche administrator" } ] }
+            { "Rules": [ { "Name": "blank", "Status": [ 599 ], "Phrases": [ " " ] },
+                         { "Name": "scanner", "Phrases": [ "scanner ate" ], "Kind": "Content", "ResolvedBy": "Laserfiche administrator" } ] }
             """);
         var before = File.ReadAllText(ws.ResultsPath);
         Assert.Equal(Exit.Success, await h.Run("reclassify", new CommandOptions { DryRun = true }));
