@@ -390,12 +390,13 @@ public sealed partial class ResultIndex
             _rules.Clear(); _rules.Add("");
             _ruleId.Clear();
 
-            // Pass one: the keys, in a packed set.
+            // Pass one: the keys, in a packed set. Only lines that pass two can read give a key: a
+            // line cut off by a kill would leave a blank record that marks its document as done.
             var keys = new IdSet(ChunkSize);
             long lines = 0, read = 0;
             using (var scan = new LineScanner(resultsPath, 0, ChunkSize))
                 while (scan.Next(out var span))
-                    if (TryReadId(span, out var id))
+                    if (TryReadId(span, out var id) && TryParse(span, out _))
                     {
                         read = scan.CompleteEnd;
                         if (id < 0) continue;

@@ -527,8 +527,12 @@ public static partial class Dashboard
         }
         catch (ConfigException ex)
         {
-            // An existing but invalid config keeps the form editable; the error explains it
-            return new { error = ex.Message };
+            // An existing but invalid config keeps the form editable; the error explains it. Its raw
+            // values fill the form, so a save does not write blanks over them.
+            if (LoadWithoutValidation(_configPath) is not { } raw) return new { error = ex.Message };
+            var view = JsonSerializer.SerializeToNode(ConfigView(raw), Json)!.AsObject();
+            view["error"] = ex.Message;
+            return view;
         }
     }
 
@@ -790,8 +794,9 @@ public static partial class Dashboard
             if (req.OutputRoot != null) cfg.OutputRoot = req.OutputRoot.Trim();
             if (req.LicenseFile != null) cfg.LicenseFile = string.IsNullOrWhiteSpace(req.LicenseFile) ? null : req.LicenseFile.Trim();
             if (req.RootEntryId is { } root) cfg.RootEntryId = root;
-            if (req.IncludeTopFolders != null) cfg.IncludeTopFolders = SplitList(req.IncludeTopFolders);
-            if (req.ExcludeTopFolders != null) cfg.ExcludeTopFolders = SplitList(req.ExcludeTopFolders);
+            // A list sent back as the form showed it is kept, so a name holding a comma is not split.
+            if (req.IncludeTopFolders != null && req.IncludeTopFolders != string.Join(", ", cfg.IncludeTopFolders)) cfg.IncludeTopFolders = SplitList(req.IncludeTopFolders);
+            if (req.ExcludeTopFolders != null && req.ExcludeTopFolders != string.Join(", ", cfg.ExcludeTopFolders)) cfg.ExcludeTopFolders = SplitList(req.ExcludeTopFolders);
             // Worker counts are clamped to 1..32, so 0 becomes 1 and 50 becomes 32.
             if (req.Parallelism is { } par) cfg.Parallelism = Math.Clamp(par, 1, 32);
             if (req.ListParallelism is { } lp) cfg.ListParallelism = Math.Clamp(lp, 1, 32);

@@ -15,7 +15,7 @@ public class DashboardTests
     [Fact]
     public async Task ApiNeedsKeySavesSettingsAndRunsStatus()
     {
-        using var h = new Harness();
+        using var h = new Harness("\"ExcludeTopFolders\": [ \"Smith, John\" ]");
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         var port = ((IPEndPoint)free.LocalEndpoint).Port;
@@ -38,6 +38,9 @@ public class DashboardTests
             await (await http.PostAsync(path, new StringContent(json, Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync();
         Assert.Contains("\"ok\":true", await Post("/api/config", "{\"parallelism\":3}"));
         Assert.Contains("\"Parallelism\": 3", File.ReadAllText(h.ConfigPath));
+        // The page sends each list back as it showed it: a name holding a comma stays whole.
+        Assert.Contains("\"ok\":true", await Post("/api/config", "{\"excludeTopFolders\":\"Smith, John\"}"));
+        Assert.Equal(["Smith, John"], h.Cfg.ExcludeTopFolders);
 
         Assert.Contains("\"ok\":true", await Post("/api/start", "{\"command\":\"status\"}"));
         JsonElement p;
@@ -49,6 +52,10 @@ public class DashboardTests
             p = JsonDocument.Parse(await http.GetStringAsync("/api/state")).RootElement.GetProperty("progress");
         } while (p.GetProperty("running").GetBoolean() || p.GetProperty("command").GetString() != "status");
         Assert.Equal(0, p.GetProperty("exitCode").GetInt32());
+
+        // Without an output folder the config does not load, yet the form shows what the file holds.
+        File.WriteAllText(h.ConfigPath, File.ReadAllText(h.ConfigPath).Replace("\"OutputRoot\"", "\"Unused\""));
+        Assert.Contains("\"excludeTopFolders\":\"Smith, John\"", await http.GetStringAsync("/api/config"));
 
         cts.Cancel();
         Assert.Equal(0, await server);

@@ -88,6 +88,10 @@ public class ExportTests
         Directory.CreateDirectory(Path.GetDirectoryName(stale)!);
         File.WriteAllText(stale, "x");
         File.AppendAllText(ws.InflightPath, Path.GetRelativePath(ws.Root, stale) + "\n");
+        // The kill also cut off the last result line, and left no results.idx to load instead.
+        var cut = Entries(ws).Keys.First(id => Results(ws).All(r => r.Id != id));
+        File.AppendAllText(ws.ResultsPath, $"{{\"id\":{cut},\"top\":1,\"s\":\"Exp");
+        File.Delete(ws.ResultIndexPath);
         await h.Run("export");
         Assert.False(File.Exists(stale));
         // The journal a previous run left is emptied: at the start, and again at the clean end.
