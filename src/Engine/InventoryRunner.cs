@@ -213,8 +213,7 @@ public sealed class InventoryRunner
             var kept = Workspace.ReadJsonl<FolderError>(errorsPartial).Where(fe => walked.Contains(fe.Id)).ToList();
             File.WriteAllLines(errorsPartial + ".tmp", kept.Select(fe => JsonSerializer.Serialize(fe, JsonOpts.Compact)));
             File.Move(errorsPartial + ".tmp", errorsPartial, true);
-            foreach (var _ in kept)
-                errors++;
+            errors = kept.Count;
 
             // A fresh listing first writes the top folder's own entry. Without that entry the
             // partial file is not a usable start, so it is discarded.
