@@ -37,13 +37,13 @@ internal static class Program
         if (cmd is "help" or "-h" or "/?" || a.Has("help"))
         {
             Help();
-            return 0;
+            return Exit.Success;
         }
 
         if (cmd == "version" || a.Has("version"))
         {
             Console.WriteLine("lfexport " + Version);
-            return 0;
+            return Exit.Success;
         }
 
         // Ctrl+C stops nicely: the documents in progress finish and progress is
@@ -143,7 +143,7 @@ internal static class Program
             if (!Commands.All.Contains(cmd))
             {
                 Log.Error($"Unknown command \"{cmd}\". Run: lfexport help");
-                return 2;
+                return Exit.NoWork;
             }
 
             if (configPath is null)
@@ -181,7 +181,7 @@ internal static class Program
                          + $"nothing started, nothing changed. The scheduled task starts the next run at {from:HH\\:mm}; "
                          + $"to run now, start the command without --from.");
                     // The same exit code as a run that pauses at --until.
-                    return 6;
+                    return Exit.Paused;
                 }
             }
 
@@ -212,24 +212,24 @@ internal static class Program
         catch (ConfigException ex)
         {
             Log.Error(ex.Message);
-            return 2;
+            return Exit.NoWork;
         }
         catch (LicenseException ex)
         {
             Log.Error(ex.Message);
-            return 3;
+            return Exit.LicenseError;
         }
         catch (OperationCanceledException)
         {
             Log.Warn("Stopped.");
             // 130 follows the shell convention of 128 plus SIGINT's number 2. It is used for every
             // cancellation, whatever signal caused it.
-            return 130;
+            return Exit.Cancelled;
         }
         catch (Exception ex)
         {
             Log.Error("Unexpected error: " + ex);
-            return 1;
+            return Exit.HardFailure;
         }
         finally
         {
@@ -251,7 +251,7 @@ internal static class Program
                 Log.Ok("Scheduled task \"LF Export Utility\" removed. Nothing already exported is affected.");
             else
                 Log.Info("No scheduled task \"LF Export Utility\" was installed.");
-            return 0;
+            return Exit.Success;
         }
 
         if (a.Has("install"))
@@ -289,7 +289,7 @@ internal static class Program
             // in PasswordCommand.
             if (!PasswordStore.Exists(cfg) && !cfg.IsMock)
                 Log.Warn("No Laserfiche password is saved on this computer: the task cannot sign in until you run: lfexport password --save");
-            return 0;
+            return Exit.Success;
         }
 
         var info2 = ScheduledTask.Query();
@@ -298,7 +298,7 @@ internal static class Program
         // Null when no run has written a summary yet; only the task is shown then.
         var last = RunSummary.Read(new Engine.Workspace(cfg.OutputRoot));
         if (last is not null) Console.WriteLine("\n" + last.Text());
-        return 0;
+        return Exit.Success;
     }
 
     // ---------------------------------------------------------------- password
@@ -310,7 +310,7 @@ internal static class Program
         {
             if (PasswordStore.Delete(cfg)) Log.Ok("Saved password removed (" + PasswordStore.PathFor(cfg) + ").");
             else Log.Info("No password was saved on this computer.");
-            return 0;
+            return Exit.Success;
         }
 
         if (a.Has("save"))
@@ -349,11 +349,11 @@ internal static class Program
                  + $"Unattended runs no longer need the {cfg.Api.PasswordEnv} environment variable.");
             if (!OperatingSystem.IsWindows())
                 Log.Warn("Not on Windows: the password is protected with a development stand-in for DPAPI, not with DPAPI.");
-            return 0;
+            return Exit.Success;
         }
 
         Log.Info(PasswordStore.Describe(cfg));
-        return 0;
+        return Exit.Success;
     }
 
     /// <summary>The config file to use: --config, else config.json in the current folder, else next to the executable.</summary>

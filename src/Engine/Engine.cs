@@ -51,7 +51,7 @@ public static class Probe
             }
         }
         // The result is still 0 when no sample is found.
-        if (sample == null) { Log.Warn("No document found in the first 200 folders; the export test was skipped."); return 0; }
+        if (sample == null) { Log.Warn("No document found in the first 200 folders; the export test was skipped."); return Exit.Success; }
 
         await File.WriteAllTextAsync(Path.Combine(dir, "sample_entry.json"), await src.GetEntryRawAsync(sample.Id, ct), ct);
         var meta = await src.GetMetadataAsync(sample.Id, ct);
@@ -67,7 +67,7 @@ public static class Probe
             sample.HasEdoc |= again.HasEdoc; sample.PageCount = Math.Max(sample.PageCount, again.PageCount); sample.Extension ??= again.Extension;
             part = ExportRules.Decide(sample, cfg.ExportMode);
         }
-        if (part == ExportPart.Nothing) { Log.Warn("The sample document has no content to export."); return 0; }
+        if (part == ExportPart.Nothing) { Log.Warn("The sample document has no content to export."); return Exit.Success; }
 
         var file = Path.Combine(dir, sample.Id + "." + ExportRules.Extension(sample, part, cfg.ImageFormat));
         var sw = Stopwatch.StartNew();
@@ -75,7 +75,7 @@ public static class Probe
             await src.ExportAsync(sample, part, forceAsync || sample.PageCount >= cfg.AsyncPageThreshold, fs, ct, null);
         Log.Ok($"Exported the sample ({part}{(forceAsync ? ", background task" : "")}) in {sw.Elapsed.TotalSeconds:N1}s: {file} ({new FileInfo(file).Length:N0} bytes).");
         Log.Ok("Probe passed. The raw answers are saved in " + dir + " for checking. Next: lfexport run");
-        return 0;
+        return Exit.Success;
     }
 }
 

@@ -48,7 +48,7 @@ public sealed class InventoryRunner
         {
             LfExport.Util.Log.Ok(
                 $"Inventory already complete for {tops.Count(t => t.Status != TopStatus.Missing)} top folder(s). Use 'delta' to pick up changes.");
-            return 0;
+            return Exit.Success;
         }
 
         LfExport.Util.Log.Info(
@@ -70,7 +70,7 @@ public sealed class InventoryRunner
         int errs = measured.Sum(t => t.ListErrors);
         LfExport.Util.Log.Ok($"Inventory: {measured.Sum(t => t.Folders):N0} folders, {measured.Sum(t => t.Documents):N0} documents, {measured.Sum(t => t.Shortcuts):N0} shortcuts; {errs:N0} folder(s) could not be listed.");
         // Exit code 4 means the inventory finished but some folders could not be listed.
-        return errs > 0 ? 4 : 0;
+        return errs > 0 ? Exit.Partial : Exit.Success;
     }
 
     // Reads the starting folder and merges its subfolders with the known top folders. Documents

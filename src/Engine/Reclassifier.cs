@@ -130,9 +130,9 @@ public sealed class Reclassifier
         Log.Info("By rule:");
         foreach (var (k, v) in byRule) Log.Info($"  {v,8:N0}  {k}");
 
-        if (dryRun) { Log.Ok("Dry run: nothing was written. Run 'lfexport reclassify' without --dry-run to apply."); return 0; }
+        if (dryRun) { Log.Ok("Dry run: nothing was written. Run 'lfexport reclassify' without --dry-run to apply."); return Exit.Success; }
         Log.Ok($"Reclassify: {written:N0} outcome(s) updated in the manifest. Run 'lfexport reconcile' for fresh reports.");
-        return 0;
+        return Exit.Success;
     }
 
     public static string Label(ResultStatus s) => s switch

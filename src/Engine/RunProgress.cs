@@ -137,12 +137,12 @@ public sealed class RunProgress
             // Any exit code not listed here is shown as "Error".
             _phase = exitCode switch
             {
-                0 => "Done",
-                4 => "Done with issues",
-                6 => "Paused (time window)",
-                130 => "Stopped",
-                3 => "Stopped (license)",
-                2 => "Configuration error",
+                Exit.Success => "Done",
+                Exit.Partial => "Done with issues",
+                Exit.Paused => "Paused (time window)",
+                Exit.Cancelled => "Stopped",
+                Exit.LicenseError => "Stopped (license)",
+                Exit.NoWork => "Configuration error",
                 _ => "Error"
             };
             _message = message;
@@ -150,7 +150,7 @@ public sealed class RunProgress
             // Stopped, all others Done. Waiting and "Nothing to do" stay as they were.
             foreach (var t in _tops.Values)
                 if (t.State is "Exporting" or "Listing")
-                    t.State = exitCode is 6 or 130 ? "Stopped" : "Done";
+                    t.State = exitCode is Exit.Paused or Exit.Cancelled ? "Stopped" : "Done";
         }
     }
 

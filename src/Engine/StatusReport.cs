@@ -85,7 +85,7 @@ public static class StatusReport
         Console.WriteLine($"Error rules in force: {rules.Count}");
         foreach (var rule in rules)
             Console.WriteLine($"  {rule.Name,-28} {rule.Kind,-14} {rule.Source}");
-        return 0;
+        return Exit.Success;
     }
 
     // Bytes are divided by 2^30, as in the run summary.

@@ -112,7 +112,7 @@ public static partial class Dashboard
         catch (HttpListenerException ex)
         {
             Log.Error($"The dashboard cannot listen on {prefix}: {ex.Message}. Try another port (--port 8766) or close the program using it.");
-            return 1;
+            return Exit.HardFailure;
         }
 
         var url = $"{prefix}?key={Key}";
@@ -165,7 +165,7 @@ public static partial class Dashboard
             }
             try { listener.Close(); } catch { }
         }
-        return 0;
+        return Exit.Success;
     }
 
     static async Task HandleAsync(HttpListenerContext ctx)

@@ -98,12 +98,12 @@ public sealed class RunSummary
         // Codes not listed, including -1, fall to the generic error line.
         sb.AppendLine(ExitCode switch
         {
-            0 => "Everything that was due has been done.",
-            4 => "Some documents were not exported: open the latest report for the list and what to do.",
-            6 => "Stopped at the end of the time window; the next scheduled run continues where this one stopped.",
-            130 => "Stopped by the operator; the next run continues where this one stopped.",
-            3 => "Stopped by the license: contact Contoso Services.",
-            2 => "A configuration problem stopped the run: see the log.",
+            Exit.Success => "Everything that was due has been done.",
+            Exit.Partial => "Some documents were not exported: open the latest report for the list and what to do.",
+            Exit.Paused => "Stopped at the end of the time window; the next scheduled run continues where this one stopped.",
+            Exit.Cancelled => "Stopped by the operator; the next run continues where this one stopped.",
+            Exit.LicenseError => "Stopped by the license: contact Contoso Services.",
+            Exit.NoWork => "A configuration problem stopped the run: see the log.",
             _ => "The run ended with an error: see the log.",
         });
         return sb.ToString();
