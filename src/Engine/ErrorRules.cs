@@ -119,9 +119,9 @@ public sealed class ErrorRules
         return file;
     }
 
-    // The HTTP status embedded in a message, for the rules that key on one: LibreFolio
-    // raises "Failed to fetch …: HTTP 429 Too Many Requests. …" and the client passes that
-    // text through. 0 when there is none.
+    // The HTTP status embedded in a message, for the rules that key on one: Laserfiche
+    // answers 429 Too Many Requests and the REST client writes "…: HTTP 429 …" into the
+    // message. 0 when there is none.
     public static int StatusFromText(string? text)
     {
         if (string.IsNullOrEmpty(text)) return 0;

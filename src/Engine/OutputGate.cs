@@ -3,7 +3,7 @@ using LfExport.Util;
 namespace LfExport.Engine;
 
 /// <summary>
-/// While the output folder, an HDFS mount, is unreachable, every writer (the
+/// While the output folder, a network share for example, is unreachable, every writer (the
 /// exporting workers and the listing threads) waits here instead of finishing
 /// its file; a writer and its checkpoint then stay together. A single shared
 /// probe is the one actual attempt: it waits a few seconds and then sleeps

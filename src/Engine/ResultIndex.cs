@@ -77,7 +77,7 @@ public struct TopCounts
 /// </summary>
 public sealed partial class ResultIndex
 {
-    // ============================================================== the first block: what callers ask for ==============================================================
+    // ============================================================== what callers ask for ==============================================================
 
     private const int RecordSize = 28;
     private const int ChunkShift = 20;
@@ -374,7 +374,7 @@ public sealed partial class ResultIndex
         ReplayedLines = replayed;
     }
 
-    // ============================================================== the second block: implementation, by what it serves ==============================================================
+    // ============================================================== implementation, by what it serves ==============================================================
 
     /// <summary>Builds the index from two passes over results.jsonl, when there is no usable cache.</summary>
     private void Rebuild(string resultsPath)

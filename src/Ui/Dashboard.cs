@@ -11,7 +11,7 @@ using LfExport.Util;
 namespace LfExport.Ui;
 
 /// <summary>
-/// A local web dashboard: <c>lfexport dashboard</c> starts a tiny HTTP server bound to
+/// A local web dashboard: <c>lfexport ui</c> starts a tiny HTTP server bound to
 /// <c>localhost</c> that serves one page (dashboard.html) and a small JSON API. Everything the
 /// console shows is available from the page (log lines appear live, Ctrl+C becomes the Stop
 /// button), plus a settings editor, report links and the scheduled-task controls.

@@ -25,7 +25,7 @@ namespace LfExport.Util;
 /// </summary>
 public static class PasswordStore
 {
-    /// <summary>The file name, beside config.json inside the install folder (020).</summary>
+    /// <summary>The file name, beside config.json inside the install folder.</summary>
     public const string FileName = "password.dat";
 
     /// <summary>
@@ -67,7 +67,7 @@ public static class PasswordStore
     /// <summary>Whether a password is saved for the current config.</summary>
     public static bool Exists(AppConfig cfg) => File.Exists(PathFor(cfg));
 
-    /// <summary>Whether the config asks for a machine-wide password (<c>api.passwordScope</c>, version 020).</summary>
+    /// <summary>Whether the config asks for a machine-wide password (<c>api.passwordScope</c>).</summary>
     public static bool MachineScope(AppConfig cfg)
         => cfg.Api.PasswordScope.Trim().Equals("Machine", StringComparison.OrdinalIgnoreCase);
 
@@ -99,7 +99,7 @@ public static class PasswordStore
     [DllImport("kernel32.dll")]
     private static extern IntPtr LocalFree(IntPtr hMem);
 
-    // ---- what binds the password to its purpose (and to the account name, binding in 010) ------
+    // ---- what binds the password to its purpose (and to the account name) ------
 
     private static byte[] Entropy(string username)
         => Encoding.UTF8.GetBytes("LfExport password v1|" + username.Trim().ToLowerInvariant());

@@ -6,10 +6,10 @@ using LfExport.Engine;
 namespace LfExport.Util;
 
 /// <summary>
-/// What the last run did, written where Finder will show it: <c>Manifest/last_run.json</c> for the dashboard and
-/// <c>Reports/last_run.txt</c> for a person opening the folder. Without it, a finished run left the program's
+/// What the last run did, written where a person will find it: <c>manifest/last_run.json</c> for the dashboard and
+/// <c>reports/last_run.txt</c> for a person opening the folder. Without it, a finished run left the program's
 /// own files and no way to read what happened; the result said only what failed, never how much ran. Written at
-/// the end of every run that reaches a documented outcome (version 018 slice 3).
+/// the end of every run that reaches a documented outcome.
 /// </summary>
 public sealed class RunSummary
 {
