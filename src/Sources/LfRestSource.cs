@@ -181,7 +181,7 @@ public sealed class LfRestSource : ISource, IDisposable
                     using var json = JsonDocument.Parse(body);
                     token = Str(json.RootElement, "access_token");
                     // A missing or non-integer expires_in is taken as 900 s.
-                    expiresIn = (int?)Int(json.RootElement, "expires_in") ?? 900;
+                    expiresIn = Int(json.RootElement, "expires_in") ?? 900;
                 }
                 catch (JsonException)
                 {
@@ -219,8 +219,7 @@ public sealed class LfRestSource : ISource, IDisposable
             if (_outageGaveUp != null)
                 throw GaveUp();
             string? token = auth ? await GetTokenAsync(null, ct) : null;
-            HttpResponseMessage? resp;
-            Trouble trouble;
+            HttpResponseMessage resp;
             try
             {
                 // A new message for every attempt, because an HttpRequestMessage cannot be sent
@@ -234,19 +233,17 @@ public sealed class LfRestSource : ISource, IDisposable
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
-                resp = null;
                 ErrorKind kind = timeout >= OutageWait ? ErrorKind.Transient : ErrorKind.Timeout;
                 // A request timeout at least as long as the outage window counts as a server
                 // error. It gets no quick probe and goes straight to the shared outage wait, and
                 // it fails as Transient rather than Timeout.
-                trouble = timeout >= OutageWait ? Trouble.ServerError : Trouble.Timeout;   // a wait that long means the whole outage window is out: no second probe
+                var trouble = timeout >= OutageWait ? Trouble.ServerError : Trouble.Timeout;   // a wait that long means the whole outage window is out: no second probe
                 if (!await WaitForServerAsync($"no response within {timeout.TotalSeconds:0}s", trouble, ct))
                     throw new SourceException(kind, $"request timed out after {timeout.TotalSeconds:0}s");
                 continue;
             }
             catch (HttpRequestException ex)
             {
-                resp = null;
                 if (!await WaitForServerAsync("not reachable: " + ex.Message, Trouble.Network, ct))
                     throw new SourceException(ErrorKind.Unreachable, $"cannot reach {_base}: {ex.Message}", null, ex);
                 continue;
@@ -260,7 +257,7 @@ public sealed class LfRestSource : ISource, IDisposable
                 resp.Dispose();
                 await GetTokenAsync(token, ct);   // expired despite the early renewal window: renew once
                 using var req2 = make();
-                req2.Headers.Authorization = new("Bearer", (await GetTokenAsync(null, ct)));
+                req2.Headers.Authorization = new("Bearer", await GetTokenAsync(null, ct));
                 using var cts2 = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 cts2.CancelAfter(timeout);
                 resp = await _http.SendAsync(req2, option, cts2.Token);
@@ -346,7 +343,7 @@ public sealed class LfRestSource : ISource, IDisposable
     {
         // The deadline is fixed when the probe starts. Workers that join later do not extend it.
         DateTime deadline = DateTime.UtcNow + OutageWait;
-        TimeSpan delay = TimeSpan.FromSeconds(2), maxDelay = TimeSpan.FromSeconds(15);
+        TimeSpan delay = TimeSpan.FromSeconds(2), step = TimeSpan.FromSeconds(15);
         static TimeSpan Earlier(TimeSpan a, TimeSpan b) => a < b ? a : b;
         while (true)
         {
@@ -364,7 +361,7 @@ public sealed class LfRestSource : ISource, IDisposable
                 Log.Ok("Laserfiche is answering again. Resuming.");
                 return;
             }
-            delay = delay < maxDelay ? maxDelay : delay < TimeSpan.FromSeconds(60) ? delay + maxDelay : delay;
+            delay = delay < step ? step : delay < TimeSpan.FromSeconds(60) ? delay + step : delay;
         }
     }
 
@@ -492,7 +489,7 @@ public sealed class LfRestSource : ISource, IDisposable
     {
         // Status 0 means no HTTP answer stands behind the error, so no "HTTP n" prefix is shown.
         string prefix = status > 0 ? $"HTTP {status} " : "";
-        return SourceException.FromRules(status, $"{what}: {prefix}{Short(body ?? "")}".TrimEnd(), body ?? "");
+        return SourceException.FromRules(status, $"{what}: {prefix}{Short(body)}".TrimEnd(), body);
     }
 
     private static string Short(string s)
@@ -695,27 +692,27 @@ public sealed class LfRestSource : ISource, IDisposable
         }
     }
 
-    public async Task ExportAsync(LfEntry e, ExportPart part, bool useAsync, Stream dest, CancellationToken ct, string? imageFormat = null)
+    public async Task ExportAsync(LfEntry entry, ExportPart part, bool useAsync, Stream dest, CancellationToken ct, string? imageFormat = null)
     {
         // v1 can deliver only the electronic document.
         if (!_v2)
         {
             if (part != ExportPart.Edoc)
-                throw new SourceException(ErrorKind.Permanent, $"export {e.Id}: page export needs API v2 (set Api.Version to v2)");
+                throw new SourceException(ErrorKind.Permanent, $"export {entry.Id}: page export needs API v2 (set Api.Version to v2)");
             // v1 edoc requests always carry the token, even after a redirect.
-            await DownloadAsync($"{ApiRoot}/Entries/{e.Id}/Laserfiche.Repository.Document/edoc", dest, true, $"export {e.Id}", e.EdocSize == 0, ct);
+            await DownloadAsync($"{ApiRoot}/Entries/{entry.Id}/Laserfiche.Repository.Document/edoc", dest, true, $"export {entry.Id}", entry.EdocSize == 0, ct);
             return;
         }
         // POST /Export (answers with a link) or POST /ExportAsync (answers with a task id)
         string body = ExportBody(part, imageFormat ?? _cfg.ImageFormat);
-        string linkOrTask = useAsync ? await ExportViaTaskAsync(e.Id, body, ct) : await ExportSimpleAsync(e.Id, body, ct);
-        string url = Absolute(linkOrTask);
+        string link = useAsync ? await ExportViaTaskAsync(entry.Id, body, ct) : await ExportSimpleAsync(entry.Id, body, ct);
+        string url = Absolute(link);
         // An unknown EdocSize (null) does not count as expected empty, so a 0-byte download is
         // retried.
-        bool expectEmpty = part == ExportPart.Edoc ? e.EdocSize == 0 : e.PageCount == 0;
+        bool expectEmpty = part == ExportPart.Edoc ? entry.EdocSize == 0 : entry.PageCount == 0;
         // The token is sent only when the link has the same host and scheme as the server. A link
         // elsewhere is fetched without an Authorization header.
-        await DownloadAsync(url, dest, SameOrigin(url), $"download {e.Id}", expectEmpty, ct);
+        await DownloadAsync(url, dest, SameOrigin(url), $"download {entry.Id}", expectEmpty, ct);
     }
 
     private string ExportBody(ExportPart part, string imageFormat)
@@ -798,8 +795,8 @@ public sealed class LfRestSource : ISource, IDisposable
             }
             using (doc)
             {
-                JsonElement t = doc.RootElement;
-                if (TryProp(t, "value", out var list) && list.ValueKind == JsonValueKind.Array)
+                JsonElement task = doc.RootElement;
+                if (TryProp(task, "value", out var list) && list.ValueKind == JsonValueKind.Array)
                 {
                     JsonElement? mine = null;
                     foreach (var o in list.EnumerateArray())
@@ -821,22 +818,22 @@ public sealed class LfRestSource : ISource, IDisposable
                             throw new SourceException(ErrorKind.Transient, $"background export {id}: the server stopped reporting task {taskId}; the export will be requested again");
                         continue;
                     }
-                    t = mine.Value;
+                    task = mine.Value;
                 }
                 // A missing or unknown status keeps polling until the deadline.
-                string status = (Str(t, "status") ?? "").ToLowerInvariant();
+                string status = (Str(task, "status") ?? "").ToLowerInvariant();
                 switch (status)
                 {
                     case "completed" or "complete" or "succeeded" or "success":
                     {
-                        string? link = TryProp(t, "result", out var result) ? FindUri(result) : null;
-                        link ??= FindUri(t);
+                        string? link = TryProp(task, "result", out var result) ? FindUri(result) : null;
+                        link ??= FindUri(task);
                         return link ?? throw new SourceException(ErrorKind.Permanent, $"background export {id}: finished without a download link");
                     }
                     case "failed" or "cancelled" or "canceled" or "error":
                         // Status 0 leaves the "HTTP n" prefix out of the message. The body is the
                         // task's errors element, or the status word when it has none.
-                        throw Classify(0, TryProp(t, "errors", out var err) ? err.GetRawText() : status, $"background export {id} {status}");
+                        throw Classify(0, TryProp(task, "errors", out var err) ? err.GetRawText() : status, $"background export {id} {status}");
                 }
             }
         }

@@ -25,7 +25,7 @@ public sealed class MockSource : ISource
     private static readonly string[] Exts = ["pdf", "docx", "xlsx", "msg", "pdf"];
     private static readonly string[] Depts = ["Finance", "Planning", "Projects", "Administration", "Legal"];
 
-    private readonly MockConfig _c;
+    private readonly MockConfig _config;
     private readonly string _imageFormat;
     private readonly Dictionary<int, LfEntry> _entries = new();
     private readonly Dictionary<int, List<int>> _children = new();
@@ -40,23 +40,23 @@ public sealed class MockSource : ISource
     private const int TimeoutPages = 100;
     private const int PageSize = 25;
 
-    public MockSource(MockConfig c, string imageFormat = "PDF")
+    public MockSource(MockConfig config, string imageFormat = "PDF")
     {
         _imageFormat = imageFormat;
-        _c = c;
+        _config = config;
         // One seeded generator drives the whole tree, so inserting or reordering any rnd call
         // changes every entry generated after it.
-        var rnd = new Random(c.Seed);
+        var rnd = new Random(config.Seed);
         Add(new LfEntry { Id = 1, Kind = EntryKind.Folder, Name = "", Created = Base, Modified = Base });
         var docs = new List<int>();
 
-        for (var t = 0; t < c.TopFolders; t++)
+        for (var t = 0; t < config.TopFolders; t++)
         {
             // Past the named list, tops are numbered; for example, t = 8 gives "Archive 9".
             var top = Folder(1, t < Tops.Length ? Tops[t] : $"Archive {t + 1}", rnd);
             var chain = new List<LfEntry> { top };
             var cur = top;
-            for (var d = 0; d < c.Depth; d++)
+            for (var d = 0; d < config.Depth; d++)
             {
                 // Each level nests under the previous one, so the long names pile up into deep,
                 // long paths.
@@ -67,7 +67,7 @@ public sealed class MockSource : ISource
             // can land in them.
             for (var b = 1; b <= 3; b++) chain.Add(Folder(top.Id, $"Box {b:D2}", rnd));
             // The chain grows as cases are added, so later cases can nest under earlier ones.
-            for (var x = 0; x < c.ExtraFoldersPerTop; x++) chain.Add(Folder(chain[rnd.Next(chain.Count)].Id, $"Case {x + 1:D5}", rnd));
+            for (var x = 0; x < config.ExtraFoldersPerTop; x++) chain.Add(Folder(chain[rnd.Next(chain.Count)].Id, $"Case {x + 1:D5}", rnd));
 
             // Every even-numbered top gets a restricted folder holding one document. It is not in
             // the chain, so nothing else lands there, but its document can still be a shortcut
@@ -79,12 +79,12 @@ public sealed class MockSource : ISource
                 Doc(r.Id, rnd, docs);
             }
 
-            for (var n = 0; n < c.DocsPerTop; n++)
+            for (var n = 0; n < config.DocsPerTop; n++)
             {
                 var target = chain[rnd.Next(chain.Count)];
                 // Shortcuts start only once more than ten documents exist. They copy the target's
                 // name and dates and may point into restricted folders or other tops.
-                if (docs.Count > 10 && rnd.NextDouble() < c.ShortcutRate)
+                if (docs.Count > 10 && rnd.NextDouble() < config.ShortcutRate)
                 {
                     var real = _entries[docs[rnd.Next(docs.Count)]];
                     Add(new LfEntry { Id = _next++, ParentId = target.Id, Kind = EntryKind.Shortcut, Name = real.Name, TargetId = real.Id, Created = real.Created, Modified = real.Modified });
@@ -98,7 +98,7 @@ public sealed class MockSource : ISource
 
         // Runs after the full first generation is built, so generation 2 is generation 1 plus
         // changes.
-        if (c.Generation >= 2) Mutate(docs);
+        if (config.Generation >= 2) Mutate(docs);
     }
 
     private LfEntry Folder(int parentId, string name, Random rnd)
@@ -154,7 +154,7 @@ public sealed class MockSource : ISource
     private void Mutate(List<int> docs)
     {
         // A separate generator leaves the generation 1 sequence untouched.
-        var rnd = new Random(_c.Seed + 7919);
+        var rnd = new Random(_config.Seed + 7919);
         // Taken before any removal, so new documents only go into folders that held documents in
         // generation 1.
         var parents = docs.Select(d => _entries[d].ParentId).Distinct().ToList();
@@ -182,18 +182,18 @@ public sealed class MockSource : ISource
     }
 
     /// <summary>Deterministic [0,1) hash of (id, salt, seed) for fault patterns.</summary>
-    private double H(int id, int salt)
+    private double Hash(int id, int salt)
     {
         // The same id, salt and seed always give the same value, so a fault pattern repeats across
         // runs and retries. Each salt yields an independent pattern.
-        uint h = (uint)(id * unchecked((int)0x9E3779B1) ^ (salt + _c.Seed) * 40503);
+        uint h = (uint)(id * unchecked((int)0x9E3779B1) ^ (salt + _config.Seed) * 40503);
         h = (h ^ (h >> 16)) * 0x7FEB352D;
         h = (h ^ (h >> 15)) * 0x846CA68B;
         h ^= h >> 16;
         return h / 4294967295.0;
     }
 
-    public string Describe => $"MOCK repository (synthetic test data, seed {_c.Seed}, generation {_c.Generation}, {_entries.Count:N0} entries)";
+    public string Describe => $"MOCK repository (synthetic test data, seed {_config.Seed}, generation {_config.Generation}, {_entries.Count:N0} entries)";
 
     /// <summary>
     /// Returns a copy so callers can set Path and Top without touching the stored entry. A missing
@@ -208,7 +208,7 @@ public sealed class MockSource : ISource
     public async Task<List<LfEntry>> ListChildrenAsync(int folderId, CancellationToken ct)
     {
         await Task.Delay(2, ct);
-        if (_c.ListDelayMs > 0) await Task.Delay(_c.ListDelayMs, ct);
+        if (_config.ListDelayMs > 0) await Task.Delay(_config.ListDelayMs, ct);
         // Restricted folders fail on every attempt.
         if (_restricted.Contains(folderId)) throw new SourceException(ErrorKind.AccessDenied, $"list folder {folderId}: HTTP 403 Access denied. [9013]", 403);
         if (!_entries.ContainsKey(folderId)) throw new SourceException(ErrorKind.NotFound, $"list folder {folderId}: HTTP 404 Entry not found", 404);
@@ -229,7 +229,7 @@ public sealed class MockSource : ISource
             // Stopping after the last page means the injected failure can only fall between pages.
             if (i + PageSize >= all.Count) break;
             // ~10% chance (seeded) of a 503 after the first page of a listing, on the first attempt only.
-            if (H(folderId, 8) < 0.10 && _listAttempts.AddOrUpdate(folderId, 1, (_, v) => v + 1) == 1)
+            if (Hash(folderId, 8) < 0.10 && _listAttempts.AddOrUpdate(folderId, 1, (_, v) => v + 1) == 1)
                 throw SourceException.FromRules(503, $"list folder {folderId}: HTTP 503 Service unavailable");
             await Task.Delay(1, ct);
             i += PageSize;
@@ -262,25 +262,25 @@ public sealed class MockSource : ISource
         // Only the id of the passed entry is used; all other fields come from the stored entry.
         if (!_entries.TryGetValue(entry.Id, out var e))
             throw new SourceException(ErrorKind.NotFound, $"export {entry.Id}: HTTP 404 Entry not found", 404);
-        await Task.Delay(1 + e.Id % 5 + _c.ExportDelayMs, ct);
+        await Task.Delay(1 + e.Id % 5 + _config.ExportDelayMs, ct);
 
         // Persistent access denials (odd rule fires before the blanket timeout so the rule name is visible).
-        if (H(e.Id, 1) < _c.DeniedRate)
+        if (Hash(e.Id, 1) < _config.DeniedRate)
             throw SourceException.FromRules(403, $"export {e.Id}: HTTP 403 Access denied. [9013]");
         // Both checks read the same hash. The lower half of OddRate gives 409, the upper half the
         // form-submission failure.
-        if (H(e.Id, 6) < _c.OddRate / 2)
+        if (Hash(e.Id, 6) < _config.OddRate / 2)
             throw SourceException.FromRules(409, $"export {e.Id}: HTTP 409 The document is checked out by user user07 and cannot be exported.");
-        if (H(e.Id, 6) < _c.OddRate)
+        if (Hash(e.Id, 6) < _config.OddRate)
             throw SourceException.FromRules(0, $"background export {e.Id} Failed: Entry {e.Id} is a form submission and has no exportable representation.");
 
         // Transient 503s: the first two attempts fail, a seeded share keeps failing.
-        if (H(e.Id, 2) < _c.FailureRate)
+        if (Hash(e.Id, 2) < _config.FailureRate)
         {
             // The counter is per entry, shared by image and electronic file exports, and never
             // resets. A third attempt succeeds unless the entry is in the 20% that always fails.
             var n = _attempts.AddOrUpdate(e.Id, 1, (_, v) => v + 1);
-            if (H(e.Id, 3) < 0.2 || n <= 2)
+            if (Hash(e.Id, 3) < 0.2 || n <= 2)
                 throw SourceException.FromRules(503, $"export {e.Id}: HTTP 503 Service unavailable");
         }
         // Timeout: large page images exported without a background task.
@@ -289,14 +289,14 @@ public sealed class MockSource : ISource
 
         // Content-specific failures for page images; they are seeded, so they reproduce on retry.
         // An unreadable page fails either format; corrupt image data only breaks PDF generation.
-        if (part == ExportPart.Image && H(e.Id, 4) < _c.ContentRate)
+        if (part == ExportPart.Image && Hash(e.Id, 4) < _config.ContentRate)
         {
-            var bad = H(e.Id, 5) < 0.5;
+            var corruptImage = Hash(e.Id, 5) < 0.5;
             var fmt = (imageFormat ?? _imageFormat).Equals("TIFF", StringComparison.OrdinalIgnoreCase)
                 ? "TIFF" : "PDF";
             // Roughly half are unreadable pages, failing both formats. In the other half, TIFF
             // requests fall through and succeed.
-            if (!bad)
+            if (!corruptImage)
                 throw SourceException.FromRules(500, $"export {e.Id}: HTTP 500 Page 2 of the document could not be read: page file not found on volume DEFAULT [6000:0x80004005]");
             if (fmt == "PDF")
                 throw SourceException.FromRules(500, $"export {e.Id}: HTTP 500 Unable to generate PDF: image data on page 1 is corrupt [6000:0x80131600]");
@@ -304,12 +304,12 @@ public sealed class MockSource : ISource
 
         // Any format other than TIFF, in any case, is treated as PDF. A per-call format overrides
         // the constructor's.
-        var fmt2 = (imageFormat ?? _imageFormat).Equals("TIFF", StringComparison.OrdinalIgnoreCase) ? "TIFF" : "PDF";
+        var format = (imageFormat ?? _imageFormat).Equals("TIFF", StringComparison.OrdinalIgnoreCase) ? "TIFF" : "PDF";
         // Padding is EdocSize / 500 bytes, capped at 8192. For example, 4,000,000 gives 8,000, and
         // a missing size gives 2.
         byte[] bytes = part == ExportPart.Edoc
             ? Encoding.UTF8.GetBytes($"MOCK ELECTRONIC FILE\nentry={e.Id}\nname={e.Name}.{e.Extension}\n" + new string('x', (int)Math.Min(8192, (e.EdocSize ?? 1000) / 500)))
-            : fmt2 == "PDF"
+            : format == "PDF"
                 ? Encoding.ASCII.GetBytes($"%PDF-1.4\n% mock page export of entry {e.Id}, {e.PageCount} pages{(useAsync ? ", background task" : "")}\n%%EOF\n")
                 : Encoding.ASCII.GetBytes($"II*\0 mock multi-page TIFF export of entry {e.Id}, {e.PageCount} pages\n");
         // The stream belongs to the caller; it is neither flushed nor closed here.
