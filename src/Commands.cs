@@ -121,7 +121,7 @@ public static class Commands
             var summary = RunSummary.From(progress.Snapshot(), o.Unattended);
             RunSummary.Write(ws, summary);
             // The divisor is 2^30 bytes per GB, so 5,368,709,120 bytes prints as 5.00.
-            Log.Info($"Run summary: {summary.Processed:N0} processed, {summary.Exported:N0} exported ({summary.Bytes / 1.073741824e9:N2} GB), {summary.Issues:N0} with issues; exit code {code}. Written to {RunSummary.TextPath(ws)}.");
+            Log.Info($"Run summary: {summary.Processed:N0} processed, {summary.Exported:N0} exported ({summary.Bytes / (double)(1 << 30):N2} GB), {summary.Issues:N0} with issues; exit code {code}. Written to {RunSummary.TextPath(ws)}.");
         }
         return code;
     }
@@ -142,7 +142,7 @@ public static class Commands
                 // Reconcile and reclassify take the workspace lock but skip the license check and
                 // Validate.
                 using (ws.AcquireLock())
-                    return new Reconciler(ws, cfg).Run(refreshOnlineCounts: !o.Quick, includeImportFile: !o.NoImportMap, ct);
+                    return new Reconciler(ws, cfg).Run(verifyFiles: !o.Quick, writeImportMap: !o.NoImportMap, ct);
 
             case "reclassify":
                 using (ws.AcquireLock())
@@ -202,12 +202,12 @@ public static class Commands
     }
 
     /// <summary>
-    /// Reconciles the workspace after an export pass. The online counts are refreshed only
-    /// when <see cref="AppConfig.VerifyFilesOnRun"/> is on; the import file is not read.
+    /// Reconciles the workspace after an export pass. The exported files are checked only
+    /// when <see cref="AppConfig.VerifyFilesOnRun"/> is on; no import map is written.
     /// </summary>
     private static void AutomaticReconcile(AppConfig cfg, Workspace ws, CancellationToken ct)
     {
-        new Reconciler(ws, cfg) { Automatic = true }.Run(refreshOnlineCounts: cfg.VerifyFilesOnRun, includeImportFile: false, ct);
+        new Reconciler(ws, cfg) { Automatic = true }.Run(verifyFiles: cfg.VerifyFilesOnRun, writeImportMap: false, ct);
     }
 
     /// <summary>

@@ -1,12 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Threading;
-using System.Threading.Tasks;
 using LfExport.Sources;
 using LfExport.Util;
 
@@ -25,17 +19,17 @@ public static class Probe
         var raw = await src.GetEntryRawAsync(cfg.RootEntryId, ct);
         await File.WriteAllTextAsync(Path.Combine(dir, "start_entry.json"), raw, ct);
 
-        var top = await src.ListChildrenAsync(cfg.RootEntryId, ct);
-        Log.Ok($"Listed {top.Count:N0} entries: {top.Count(k => k.Kind == EntryKind.Folder)} folders, {top.Count(k => k.Kind == EntryKind.Document)} documents, {top.Count(k => k.Kind == EntryKind.Shortcut)} shortcuts, {top.Count(k => k.Kind == EntryKind.Unknown)} unrecognised.");
+        var children = await src.ListChildrenAsync(cfg.RootEntryId, ct);
+        Log.Ok($"Listed {children.Count:N0} entries: {children.Count(k => k.Kind == EntryKind.Folder)} folders, {children.Count(k => k.Kind == EntryKind.Document)} documents, {children.Count(k => k.Kind == EntryKind.Shortcut)} shortcuts, {children.Count(k => k.Kind == EntryKind.Unknown)} unrecognised.");
         // Only the first 60 folders are logged.
-        foreach (var k in top.Where(k => k.Kind == EntryKind.Folder).Take(60)) Log.Info($"    [{k.Id}] {k.Name}");
+        foreach (var k in children.Where(k => k.Kind == EntryKind.Folder).Take(60)) Log.Info($"    [{k.Id}] {k.Name}");
 
         // 2. A document to test with. Prefer one directly under root, else walk the
         //    first handful of folders breadth‑first.
-        var sample = top.FirstOrDefault(k => k.Kind == EntryKind.Document);
+        var sample = children.FirstOrDefault(k => k.Kind == EntryKind.Document);
         if (sample == null)
         {
-            var queue = new Queue<int>(top.Where(k => k.Kind == EntryKind.Folder).Select(k => k.Id));
+            var queue = new Queue<int>(children.Where(k => k.Kind == EntryKind.Folder).Select(k => k.Id));
             var visited = 0;
             // The breadth-first search stops after listing 200 folders.
             while (sample == null && queue.Count > 0 && visited < 200)

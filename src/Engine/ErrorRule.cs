@@ -1,10 +1,7 @@
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using LfExport.Licensing;
 using LfExport.Sources;
-using LfExport.Util;
 
 namespace LfExport.Engine;
 

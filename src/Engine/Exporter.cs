@@ -141,7 +141,7 @@ public sealed class Exporter
         try { free = new DriveInfo(_ws.Root).AvailableFreeSpace; }
         catch (Exception ex) when (ex is ArgumentException or IOException or UnauthorizedAccessException) { return; }
         if (free < _cfg.MinFreeSpaceGB * (1L << 30))
-            throw new ConfigException($"Only {free / 1.073741824e9:N1} GB free on the drive of {_ws.Root}; the export needs at least {_cfg.MinFreeSpaceGB} GB (MinFreeSpaceGB). Free some space or lower the setting, then run again.");
+            throw new ConfigException($"Only {free / (double)(1 << 30):N1} GB free on the drive of {_ws.Root}; the export needs at least {_cfg.MinFreeSpaceGB} GB (MinFreeSpaceGB). Free some space or lower the setting, then run again.");
     }
 
     // A kill leaves .part files: the journal names them; after an unclean end without one, files/ is scanned.

@@ -46,12 +46,12 @@ public sealed class InventoryRunner
 
         if (worklist.Count == 0)
         {
-            LfExport.Util.Log.Ok(
+            Log.Ok(
                 $"Inventory already complete for {tops.Count(t => t.Status != TopStatus.Missing)} top folder(s). Use 'delta' to pick up changes.");
             return Exit.Success;
         }
 
-        LfExport.Util.Log.Info(
+        Log.Info(
             $"Inventory: listing {worklist.Count} of {tops.Count(t => t.Status != TopStatus.Missing)} top folder(s), " +
             $"up to {Math.Clamp(_cfg.ListParallelism, 1, 32)} folder listings at a time.");
         RunProgress.Current.Phase("Inventory", $"Listing {worklist.Count} top folder(s)");
@@ -68,7 +68,7 @@ public sealed class InventoryRunner
 
         var measured = tops.Where(t => t.Status != TopStatus.Missing).ToList();
         int errs = measured.Sum(t => t.ListErrors);
-        LfExport.Util.Log.Ok($"Inventory: {measured.Sum(t => t.Folders):N0} folders, {measured.Sum(t => t.Documents):N0} documents, {measured.Sum(t => t.Shortcuts):N0} shortcuts; {errs:N0} folder(s) could not be listed.");
+        Log.Ok($"Inventory: {measured.Sum(t => t.Folders):N0} folders, {measured.Sum(t => t.Documents):N0} documents, {measured.Sum(t => t.Shortcuts):N0} shortcuts; {errs:N0} folder(s) could not be listed.");
         // Exit code 4 means the inventory finished but some folders could not be listed.
         return errs > 0 ? Exit.Partial : Exit.Success;
     }
@@ -98,22 +98,22 @@ public sealed class InventoryRunner
             list.Add(rootDocs);
         }
 
-        foreach (var m in children.Where(k => k.Kind == EntryKind.Folder).OrderBy(k => k.Name, StringComparer.OrdinalIgnoreCase))
+        foreach (var folder in children.Where(k => k.Kind == EntryKind.Folder).OrderBy(k => k.Name, StringComparer.OrdinalIgnoreCase))
         {
-            if (include.Count > 0 && !include.Contains(m.Name))
+            if (include.Count > 0 && !include.Contains(folder.Name))
                 continue;
-            if (exclude.Contains(m.Name))
+            if (exclude.Contains(folder.Name))
                 continue;
-            if (known.TryGetValue(m.Id, out var found))
+            if (known.TryGetValue(folder.Id, out var found))
             {
-                found.Name = m.Name;
+                found.Name = folder.Name;
                 if (found.Status == TopStatus.Missing)
                     found.Status = TopStatus.Pending;
                 list.Add(found);
             }
             else
             {
-                list.Add(new TopFolder { Index = nextIndex++, Id = m.Id, Name = m.Name, Status = TopStatus.Pending });
+                list.Add(new TopFolder { Index = nextIndex++, Id = folder.Id, Name = folder.Name, Status = TopStatus.Pending });
             }
         }
 
@@ -132,9 +132,9 @@ public sealed class InventoryRunner
 
         if (include.Count > 0)
             foreach (var name in include.Where(n => !list.Any(t => t.Name.Equals(n, StringComparison.OrdinalIgnoreCase))))
-                LfExport.Util.Log.Warn("IncludeTopFolders: no top folder named \"" + name + "\".");
+                Log.Warn("IncludeTopFolders: no top folder named \"" + name + "\".");
 
-        LfExport.Util.Log.Info($"Found {list.Count(t => t.Status != TopStatus.Missing)} top folder(s) under entry {_cfg.RootEntryId}.");
+        Log.Info($"Found {list.Count(t => t.Status != TopStatus.Missing)} top folder(s) under entry {_cfg.RootEntryId}.");
         return list;
     }
 
@@ -220,7 +220,7 @@ public sealed class InventoryRunner
             if (!seen.Contains(top.Id))
                 resume = false;
             else
-                LfExport.Util.Log.Info($"[{top.Index:D3}] {top.Name}: resuming the interrupted listing: {folders:N0} folders and {docs:N0} documents already listed, {pending.Count:N0} folder(s) still to list.");
+                Log.Info($"[{top.Index:D3}] {top.Name}: resuming the interrupted listing: {folders:N0} folders and {docs:N0} documents already listed, {pending.Count:N0} folder(s) still to list.");
         }
 
         if (!resume)
@@ -233,7 +233,7 @@ public sealed class InventoryRunner
             pending.Clear();
             folders = docs = shortcuts = errors = 0;
             bytes = 0;
-            LfExport.Util.Log.Info($"[{top.Index:D3}] {top.Name}: listing...");
+            Log.Info($"[{top.Index:D3}] {top.Name}: listing...");
         }
 
         RunProgress.Current.Inventory(top, folders, docs, "Listing");
@@ -379,7 +379,7 @@ public sealed class InventoryRunner
                 if ((DateTime.UtcNow - lastLog).TotalSeconds >= 15)
                 {
                     lastLog = DateTime.UtcNow;
-                    LfExport.Util.Log.Info($"  [{top.Index:D3}] {top.Name}: {folders:N0} folders, {docs:N0} documents so far...");
+                    Log.Info($"  [{top.Index:D3}] {top.Name}: {folders:N0} folders, {docs:N0} documents so far...");
                 }
             }
 
@@ -476,7 +476,7 @@ public sealed class InventoryRunner
         }
         else if (previous is not null)
         {
-            LfExport.Util.Log.Warn($"  [{top.Index:D3}] {errors} folder(s) could not be listed, so deletions were not recorded for this top folder (nothing is wrongly reported deleted).");
+            Log.Warn($"  [{top.Index:D3}] {errors} folder(s) could not be listed, so deletions were not recorded for this top folder (nothing is wrongly reported deleted).");
         }
 
         // Renamed before the marker file is deleted. A run stopped between these steps leaves an
@@ -497,7 +497,7 @@ public sealed class InventoryRunner
                 {
                     foreach (var d in deleted)
                         appender.Append(d);
-                    LfExport.Util.Log.Warn($"  [{top.Index:D3}] {deleted.Count:N0} entries are no longer in Laserfiche since the last inventory (their exported files are kept).");
+                    Log.Warn($"  [{top.Index:D3}] {deleted.Count:N0} entries are no longer in Laserfiche since the last inventory (their exported files are kept).");
                 }
             }
 
@@ -512,7 +512,7 @@ public sealed class InventoryRunner
         }
 
         RunProgress.Current.Inventory(top, folders, docs, errors > 0 ? "Listed with errors" : "Listed");
-        LfExport.Util.Log.Ok($"[{top.Index:D3}] {top.Name}: {folders:N0} folders, {docs:N0} documents, {shortcuts:N0} shortcuts{(errors > 0 ? $"; {errors} folder(s) could not be listed" : "")}.");
+        Log.Ok($"[{top.Index:D3}] {top.Name}: {folders:N0} folders, {docs:N0} documents, {shortcuts:N0} shortcuts{(errors > 0 ? $"; {errors} folder(s) could not be listed" : "")}.");
     }
 
     // A previous run may have finished a listing and renamed it into place but stopped before
@@ -583,7 +583,7 @@ public sealed class InventoryRunner
         }
 
         RunProgress.Current.Inventory(top, folders, docs, errors > 0 ? "Listed with errors" : "Listed");
-        LfExport.Util.Log.Ok($"[{top.Index:D3}] {top.Name}: the previous run finished listing this folder but was interrupted before recording it; using that listing: {folders:N0} folders, {docs:N0} documents, {shortcuts:N0} shortcuts{(errors > 0 ? $"; {errors} folder(s) could not be listed" : "")}.");
+        Log.Ok($"[{top.Index:D3}] {top.Name}: the previous run finished listing this folder but was interrupted before recording it; using that listing: {folders:N0} folders, {docs:N0} documents, {shortcuts:N0} shortcuts{(errors > 0 ? $"; {errors} folder(s) could not be listed" : "")}.");
         return true;
     }
 
@@ -615,7 +615,7 @@ public sealed class InventoryRunner
             }
             catch (SourceException ex) when (ex.Kind != ErrorKind.SignIn)
             {
-                LfExport.Util.Log.Warn("  Cannot list " + path + ": " + ex.Message);
+                Log.Warn("  Cannot list " + path + ": " + ex.Message);
                 return new FolderError
                 {
                     Id = folderId, Top = top.Index, Path = path, Kind = ex.Kind, Error = ex.Message, Utc = DateTime.UtcNow

@@ -63,10 +63,10 @@ public sealed class Reclassifier
         Array.Sort(failed);
         Log.Debug($"Reclassify: {lines:N0} result lines read; {failed.Length:N0} documents whose latest outcome is a failure.");
 
-        long changed = 0, unchanged = 0, toNamed = 0, toOutcome = 0, written = 0;
+        long examined = 0, unchanged = 0, toNamed = 0, toOutcome = 0, written = 0;
         var transitions = new SortedDictionary<string, long>(StringComparer.Ordinal);
         var byRule = new SortedDictionary<string, long>(StringComparer.Ordinal);
-        JsonlAppender? out_ = null;
+        JsonlAppender? appender = null;
         try
         {
             // No failure to read again (results.jsonl may not exist yet): the file is not opened.
@@ -82,7 +82,7 @@ public sealed class Reclassifier
                 if (r == null || !IsFailure(r.Status) || r.Local) continue;
                 // This counts every failure examined, not just the ones that change; the summary
                 // reports it as the total.
-                changed++;
+                examined++;
                 // When no HTTP status was recorded, the status is taken from the error text.
                 int http = r.HttpStatus ?? ErrorRules.StatusFromText(r.Error);
                 var (kind, rule) = _rules.Classify(http, r.Error);
@@ -107,8 +107,8 @@ public sealed class Reclassifier
                 // The appender opens only when something is written. New lines go to the end of
                 // the file being read, after every sorted offset, so they are never read back in
                 // this pass.
-                out_ ??= new JsonlAppender(_ws.ResultsPath);
-                out_.Append(new ExportResult
+                appender ??= new JsonlAppender(_ws.ResultsPath);
+                appender.Append(new ExportResult
                 {
                     Id = r.Id, Top = r.Top, Status = want, Part = r.Part, Ext = r.Ext, Bytes = r.Bytes,
                     Sha256 = r.Sha256, Modified = r.Modified, HttpStatus = http > 0 ? http : null,
@@ -121,11 +121,11 @@ public sealed class Reclassifier
             }
             // Flush inside the try so a write error is raised; Dispose in the finally runs either
             // way.
-            out_?.Flush();
+            appender?.Flush();
         }
-        finally { out_?.Dispose(); }
+        finally { appender?.Dispose(); }
 
-        Log.Info($"Reclassify: {changed:N0} documents with a failure outcome; {toOutcome:N0} would change outcome, {toNamed:N0} would only get the rule name recorded, {unchanged:N0} unchanged.");
+        Log.Info($"Reclassify: {examined:N0} documents with a failure outcome; {toOutcome:N0} would change outcome, {toNamed:N0} would only get the rule name recorded, {unchanged:N0} unchanged.");
         foreach (var (k, v) in transitions) Log.Info($"  {v,8:N0}  {k}");
         Log.Info("By rule:");
         foreach (var (k, v) in byRule) Log.Info($"  {v,8:N0}  {k}");

@@ -38,9 +38,9 @@ public sealed class Reconciler
         public long Documents, Exported, NoContent, Denied, NotFound, Content, Unclassified, Failed, Missing, NotProcessed, Shortcuts, NotListable, Bytes;
     }
 
-    public int Run(bool refreshOnlineCounts, bool includeImportFile, CancellationToken ct)
+    public int Run(bool verifyFiles, bool writeImportMap, CancellationToken ct)
     {
-        _verify = refreshOnlineCounts; _map = includeImportFile;
+        _verify = verifyFiles; _map = writeImportMap;
         var tops = _ws.LoadTops();
         _index = ResultIndex.Load(_ws.ResultsPath, _ws.ResultIndexPath);
         _paths = new TargetPaths(_ws, _cfg);

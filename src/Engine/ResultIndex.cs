@@ -27,8 +27,6 @@ public sealed class ResultInfo
     public int? Http;
     public string Rule;
     public bool Local;
-
-    public ResultInfo() { }
 }
 
 /// <summary>Counts kept next to the records for each top, so <see cref="ResultIndex.Counts"/> can answer without
@@ -233,7 +231,7 @@ public sealed partial class ResultIndex
     {
         // A message is kept only for a failure. Any other outcome removes it, so a document
         // exported after a failure no longer shows the old error.
-        if (Reclassifier.IsFailure(status) && !string.IsNullOrEmpty(error)) _errors[id] = error!;
+        if (Reclassifier.IsFailure(status) && !string.IsNullOrEmpty(error)) _errors[id] = error;
         else _errors.Remove(id);
     }
 
@@ -315,7 +313,6 @@ public sealed partial class ResultIndex
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
             {
                 Log.Debug($"Result index: {Path.GetFileName(cachePath)} could not be read ({e.Message}); rebuilding from results.jsonl.");
-                loaded = false;
             }
         }
         if (!loaded) index.Rebuild(resultsPath);
@@ -512,7 +509,7 @@ public sealed partial class ResultIndex
             // When both sides hold the same id, the delta record is emitted and both cursors
             // advance, so each id is visited exactly once.
             if (d >= deltaKeys.Length || (a < _n && _ids[a] < deltaKeys[d]))
-            { var i = a; emit(_ids[i], _recs[i >> ChunkShift][i & (ChunkSize - 1)]); a++; }
+            { emit(_ids[a], _recs[a >> ChunkShift][a & (ChunkSize - 1)]); a++; }
             else if (a >= _n || deltaKeys[d] < _ids[a])
             { emit(deltaKeys[d], _delta[deltaKeys[d]]); d++; }
             else { emit(deltaKeys[d], _delta[deltaKeys[d]]); a++; d++; }

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace LfExport.Engine;
 
 /// <summary>A copy of the live state of the current run, as read by the web
