@@ -40,7 +40,7 @@ public sealed class FileCheck
 
     public static FileCheck Run(string root, int top, ResultIndex index, int parallelism, CancellationToken ct)
     {
-        var fc = new FileCheck();
+        var check = new FileCheck();
         var started = DateTime.UtcNow;
         var files = Path.Combine(root, "files");
         // The top number is zero-padded to three digits, e.g. 7 becomes "007".
@@ -57,8 +57,8 @@ public sealed class FileCheck
         {
             // Nothing has been downloaded here yet: every exported id stays not verified,
             // which is true and not an error.
-            fc.Elapsed = DateTime.UtcNow - started;
-            return fc;
+            check.Elapsed = DateTime.UtcNow - started;
+            return check;
         }
 
         string[] buckets;
@@ -118,7 +118,7 @@ public sealed class FileCheck
                 lock (gate)
                 {
                     // Counts every file with a parseable id, exported or not.
-                    fc.FilesSeen += seenHere.Count;
+                    check.FilesSeen += seenHere.Count;
                     foreach (var (id, ext, length) in seenHere)
                     {
                         if (!index.TryGetValue(id, out var info) || info.Status != ResultStatus.Exported)
@@ -136,16 +136,16 @@ public sealed class FileCheck
 
                         if (info.Bytes == length)
                         {
-                            fc._ok.Add(id);
+                            check._ok.Add(id);
                             // A file of the expected size outweighs any wrong-size one.
-                            fc._wrongSize.Remove(id);
+                            check._wrongSize.Remove(id);
                         }
-                        else if (!fc._ok.Contains(id))
+                        else if (!check._ok.Contains(id))
                         {
                             // Only kept while the id has no expected-size file; with several
                             // wrong-size files, the last one merged wins, and bucket order is not
                             // fixed.
-                            fc._wrongSize[id] = length;
+                            check._wrongSize[id] = length;
                         }
                     }
                 }
@@ -159,8 +159,8 @@ public sealed class FileCheck
             throw ListingFailed(topDir, cause);
         }
 
-        fc.Elapsed = DateTime.UtcNow - started;
-        return fc;
+        check.Elapsed = DateTime.UtcNow - started;
+        return check;
     }
 
     private static ConfigException ListingFailed(string dir, Exception ex) =>

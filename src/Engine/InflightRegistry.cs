@@ -24,7 +24,7 @@ public sealed class InflightRegistry : IDisposable
     // so it cannot grow without bound over a long export.
     private const int CompactEvery = 5000;
 
-    private readonly object _g = new();
+    private readonly object _gate = new();
     private readonly string _path;
     /// <summary>
     /// Ordinal, so paths differing only in case are separate entries. A second Begin for a live
@@ -76,7 +76,7 @@ public sealed class InflightRegistry : IDisposable
     /// one that merely has not finished is still in flight.
     /// </summary>
     public void Begin(string relativePath) {
-        lock (_g) {
+        lock (_gate) {
             // The live set is updated before the file is opened, so it stays accurate for a later
             // compaction even while the journal cannot be written.
             _live.Add(relativePath);
@@ -100,12 +100,12 @@ public sealed class InflightRegistry : IDisposable
     /// or cleared.
     /// </summary>
     public void End(string relativePath) {
-        lock (_g) _live.Remove(relativePath);
+        lock (_gate) _live.Remove(relativePath);
     }
 
     /// <summary>Empties the live set and the journal file.</summary>
     public void Clear() {
-        lock (_g) {
+        lock (_gate) {
             _live.Clear();
             if (!Open()) return;
             try {
@@ -160,7 +160,7 @@ public sealed class InflightRegistry : IDisposable
     }
 
     public void Dispose() {
-        lock (_g) {
+        lock (_gate) {
             // The file is left in place so its remaining lines stay for ReadStale.
             try { _fs?.Dispose(); } catch (IOException) { }
             _fs = null;

@@ -12,7 +12,7 @@ namespace LfExport.Engine;
 /// </summary>
 public sealed class OutputGate
 {
-    private readonly object _g = new();
+    private readonly object _gate = new();
     private readonly string _root;
     private readonly int _waitMinutes;
     private Task? _probe;
@@ -29,7 +29,7 @@ public sealed class OutputGate
         if (Probe()) return true;
         if (_waitMinutes <= 0) return false;
         Task probe;
-        lock (_g)
+        lock (_gate)
         {
             // Only one probe runs at a time. A finished probe, whether it succeeded or hit its
             // deadline, is replaced, so a later outage gets its own full wait.
@@ -57,9 +57,9 @@ public sealed class OutputGate
         {
             if (!Directory.Exists(_root) || !Directory.Exists(Path.Combine(_root, "manifest"))) return false;
             // The process id in the name keeps several processes from using the same probe file.
-            string probe = Path.Combine(_root, "manifest", $".probe-{Environment.ProcessId}");
-            File.WriteAllBytes(probe, new byte[] { (byte)'o', (byte)'k', (byte)'\n' });
-            File.Delete(probe);
+            string probePath = Path.Combine(_root, "manifest", $".probe-{Environment.ProcessId}");
+            File.WriteAllBytes(probePath, new byte[] { (byte)'o', (byte)'k', (byte)'\n' });
+            File.Delete(probePath);
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }

@@ -57,12 +57,12 @@ public sealed class RightsRequest
             sb.Append("<th class=\"l\" style=\"width:90px\">Entry ID</th><th class=\"l\" style=\"width:90px\">Type</th><th class=\"l\">Name</th>")
               .Append("<th class=\"l\">Rights to grant</th><th class=\"l\" style=\"width:30%\">Server error</th>");
             sb.Append("</tr></thead><tbody>");
-            foreach (var i in g.Take(HtmlReport.MaxRows - shown))
+            foreach (var item in g.Take(HtmlReport.MaxRows - shown))
             {
                 shown++;
                 sb.Append("<tr>");
                 // The heading names the folder; the row names the entry in it.
-                foreach (var cell in new[] { i.Id.ToString(), i.Type, i.Path[(i.Path.LastIndexOf('\\') + 1)..], i.Type == "Folder" ? FolderRights : DocumentRights, i.Error })
+                foreach (var cell in new[] { item.Id.ToString(), item.Type, item.Path[(item.Path.LastIndexOf('\\') + 1)..], item.Type == "Folder" ? FolderRights : DocumentRights, item.Error })
                     sb.Append("<td class=\"l\">").Append(H(cell)).Append("</td>");
                 sb.Append("</tr>");
             }
@@ -86,8 +86,8 @@ public sealed class RightsRequest
         File.WriteAllText(Path.Combine(dir, "rights_request.html"), sb.ToString(), new UTF8Encoding(false));
 
         using var csv = new CsvFile(dir, "rights_request", rowsPerFile, "Folder", "Entry ID", "Type", "Laserfiche path", "Rights to grant", "Account", "Server error");
-        foreach (var i in Ordered())
-            csv.Row(i.Folder, i.Id, i.Type, i.Path, i.Type == "Folder" ? FolderRights : DocumentRights, account, i.Error);
+        foreach (var item in Ordered())
+            csv.Row(item.Folder, item.Id, item.Type, item.Path, item.Type == "Folder" ? FolderRights : DocumentRights, account, item.Error);
     }
 
     private static string H(string s) => WebUtility.HtmlEncode(s);

@@ -82,7 +82,7 @@ public sealed class RunProgress
     /// <summary>
     /// Every field below is read and written only under this lock.
     /// </summary>
-    private readonly object _g = new();
+    private readonly object _gate = new();
     private readonly Dictionary<int, TopProgress> _tops = new();
     private readonly Dictionary<int, long> _plannedBytes = new();
     private readonly Queue<RecentError> _errors = new();
@@ -99,7 +99,7 @@ public sealed class RunProgress
 
     public void Begin(string command)
     {
-        lock (_g)
+        lock (_gate)
         {
             // Starting a run clears the tops and errors of the previous one.
             _tops.Clear(); _plannedBytes.Clear(); _errors.Clear();
@@ -116,7 +116,7 @@ public sealed class RunProgress
     /// dilute the rate into a days-away ETA.</summary>
     public void Phase(string phase, string message = "")
     {
-        lock (_g)
+        lock (_gate)
         {
             _phase = phase; _message = message;
             // Only the first switch to Export sets the start, so going back to Export later keeps
@@ -125,11 +125,11 @@ public sealed class RunProgress
         }
     }
 
-    public void Message(string message) { lock (_g) _message = message; }
+    public void Message(string message) { lock (_gate) _message = message; }
 
     public void End(int exitCode, string message)
     {
-        lock (_g)
+        lock (_gate)
         {
             _running = false; _exit = exitCode; _finished = DateTime.UtcNow;
             // Any exit code not listed here is shown as "Error".
@@ -154,7 +154,7 @@ public sealed class RunProgress
 
     public void PlanExport(IEnumerable<(TopFolder Top, long ToDo, long Bytes)> plan)
     {
-        lock (_g)
+        lock (_gate)
         {
             // The plan replaces the totals; it does not add to them. Tops missing from the plan
             // count for nothing in _toDo.
@@ -172,7 +172,7 @@ public sealed class RunProgress
     /// ETA inputs consistent with what is actually exported.</summary>
     public void CorrectPlan(TopFolder top, long todo, long bytes)
     {
-        lock (_g)
+        lock (_gate)
         {
             var t = Get(top);
             // Both totals change by the difference, so they stay the sum of the per-top values.
@@ -184,11 +184,11 @@ public sealed class RunProgress
         }
     }
 
-    public void TopState(TopFolder top, string state) { lock (_g) Get(top).State = state; }
+    public void TopState(TopFolder top, string state) { lock (_gate) Get(top).State = state; }
 
     public void Inventory(TopFolder top, long folders, long docs, string state)
     {
-        lock (_g)
+        lock (_gate)
         {
             var t = Get(top);
             // Each call carries the top's running totals, not increments. The difference keeps the
@@ -200,7 +200,7 @@ public sealed class RunProgress
 
     public void Document(TopFolder top, ResultStatus status, long bytes, int id, string path, string error)
     {
-        lock (_g)
+        lock (_gate)
         {
             var t = Get(top);
             // Every status counts as processed, including Empty, Skipped and any status without a
@@ -230,7 +230,7 @@ public sealed class RunProgress
     }
 
     /// <summary>
-    /// The caller must hold _g. A top seen for the first time gets an entry with default state and
+    /// The caller must hold _gate. A top seen for the first time gets an entry with default state and
     /// counters.
     /// </summary>
     private TopProgress Get(TopFolder top)
@@ -245,7 +245,7 @@ public sealed class RunProgress
 
     public ProgressSnapshot Snapshot()
     {
-        lock (_g)
+        lock (_gate)
         {
             // After End, elapsed time and rates are frozen at the finish time.
             var end = _finished ?? DateTime.UtcNow;

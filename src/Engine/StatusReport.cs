@@ -20,9 +20,9 @@ public sealed class StatusRow
 /// <summary>Progress by top folder: the status command and the dashboard's overview.</summary>
 public static class StatusReport
 {
-    /// <summary>One row per top folder. With <paramref name="hashContent"/> every inventoried document is looked up
+    /// <summary>One row per top folder. With <paramref name="readInventory"/> every inventoried document is looked up
     /// in the result index; without it (the dashboard's poll) the counts in tops.json and the index are used.</summary>
-    public static List<StatusRow> Rows(Workspace ws, bool hashContent)
+    public static List<StatusRow> Rows(Workspace ws, bool readInventory)
     {
         var tops = ws.LoadTops();
         var rows = new List<StatusRow>();
@@ -31,7 +31,7 @@ public static class StatusReport
         foreach (var t in tops)
         {
             var row = new StatusRow { Index = t.Index, Name = t.Name, Inventory = t.Status, Folders = t.Folders };
-            if (!hashContent)
+            if (!readInventory)
             {
                 var c = index.Counts(t.Index);
                 row.Documents = t.Documents;
@@ -58,7 +58,7 @@ public static class StatusReport
 
     public static int Run(Workspace ws, LicenseState license)
     {
-        var rows = Rows(ws, hashContent: true);
+        var rows = Rows(ws, readInventory: true);
         Console.WriteLine("Output folder: " + ws.Root);
         if (rows.Count == 0)
             Console.WriteLine("No inventory yet: run 'lfexport inventory' (or 'lfexport run') first.");

@@ -82,9 +82,9 @@ public static class ScheduledTask
             var doc = XDocument.Parse(xml);
             // RoundtripKind keeps the written wall-clock hour, so StartTime shows the hour that
             // was installed.
-            if (doc.Descendants(Ns + "StartBoundary").FirstOrDefault()?.Value is { } sb
-                && DateTime.TryParse(sb, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var b))
-                info.StartTime = b.ToString("HH:mm");
+            if (doc.Descendants(Ns + "StartBoundary").FirstOrDefault()?.Value is { } startBoundary
+                && DateTime.TryParse(startBoundary, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var startAt))
+                info.StartTime = startAt.ToString("HH:mm");
             info.User = doc.Descendants(Ns + "UserId").FirstOrDefault()?.Value;
             // A logon type not listed here is passed through unchanged.
             info.LogonMode = doc.Descendants(Ns + "LogonType").FirstOrDefault()?.Value switch
@@ -96,12 +96,12 @@ public static class ScheduledTask
                 var parts = SplitArgs(info.Arguments);
                 // The command is the first token that equals a command name in any case, so the
                 // dll or config path are passed over unless one is exactly such a name.
-                var cmd = parts.FindIndex(p => Commands.Contains(p, StringComparer.OrdinalIgnoreCase));
-                info.Command = cmd >= 0 ? parts[cmd].ToLowerInvariant() : null;
-                var u = parts.FindIndex(p => p.Equals("--until", StringComparison.OrdinalIgnoreCase));
+                var commandIndex = parts.FindIndex(p => Commands.Contains(p, StringComparer.OrdinalIgnoreCase));
+                info.Command = commandIndex >= 0 ? parts[commandIndex].ToLowerInvariant() : null;
+                var untilIndex = parts.FindIndex(p => p.Equals("--until", StringComparison.OrdinalIgnoreCase));
                 // --until is read only when a value follows it. --from= is a single token and
                 // never matches here.
-                if (u >= 0 && u + 1 < parts.Count) info.Until = parts[u + 1];
+                if (untilIndex >= 0 && untilIndex + 1 < parts.Count) info.Until = parts[untilIndex + 1];
             }
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or XmlException or IOException or InvalidOperationException or ConfigException)
@@ -260,7 +260,7 @@ public static class ScheduledTask
         // The settings below shape every run: IgnoreNew means a run still going when the next
         // trigger fires is not started twice, PT0S sets no time limit so only --until stops a long
         // run, and a failed start is retried 3 times, 10 minutes apart.
-        var doc = new XDocument(new XDeclaration("1.0", "UTF-16", null),
+        return new XDocument(new XDeclaration("1.0", "UTF-16", null),
             new XElement(Ns + "Task", new XAttribute("version", "1.2"),
                 new XElement(Ns + "RegistrationInfo", new XElement(Ns + "Description", description), new XElement(Ns + "Author", user)),
                 new XElement(Ns + "Triggers", new XElement(Ns + "CalendarTrigger",
@@ -290,7 +290,6 @@ public static class ScheduledTask
                 new XElement(Ns + "Actions", new XAttribute("Context", "Author"),
                     new XElement(Ns + "Exec", new XElement(Ns + "Command", program),
                         new XElement(Ns + "Arguments", arguments), new XElement(Ns + "WorkingDirectory", workDir)))));
-        return doc;
     }
 
     /// <summary>Runs a Task Scheduler command line, redirecting its output. Returns the exit code and combined output.</summary>
@@ -303,8 +302,8 @@ public static class ScheduledTask
         using var p = Process.Start(psi) ?? throw new ConfigException(Tool + " could not be started.");
         // Both streams are drained at the same time, before waiting, so a full pipe cannot stall
         // schtasks.
-        var o = p.StandardOutput.ReadToEndAsync();
-        var e = p.StandardError.ReadToEndAsync();
+        var stdout = p.StandardOutput.ReadToEndAsync();
+        var stderr = p.StandardError.ReadToEndAsync();
         // After 60000 ms the whole process tree is killed and the call fails.
         if (!p.WaitForExit(60000))
         {
@@ -313,7 +312,7 @@ public static class ScheduledTask
         }
         // The wait without a timeout also lets the redirected output finish.
         p.WaitForExit();
-        return (p.ExitCode, (o.Result + "\n" + e.Result).Trim());
+        return (p.ExitCode, (stdout.Result + "\n" + stderr.Result).Trim());
     }
 
     private static string Clean(string output) => string.Join(' ', output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)).Trim();
@@ -329,13 +328,13 @@ public static class ScheduledTask
     {
         var list = new List<string>();
         var cur = new StringBuilder();
-        var q = false;
+        var inQuotes = false;
         foreach (var c in s)
         {
             // Quotes switch quoting on or off and are dropped, so --config "C:\a b\c.json" splits
             // into two tokens.
-            if (c == '"') { q = !q; continue; }
-            if (char.IsWhiteSpace(c) && !q) { if (cur.Length > 0) { list.Add(cur.ToString()); cur.Clear(); } continue; }
+            if (c == '"') { inQuotes = !inQuotes; continue; }
+            if (char.IsWhiteSpace(c) && !inQuotes) { if (cur.Length > 0) { list.Add(cur.ToString()); cur.Clear(); } continue; }
             cur.Append(c);
         }
         if (cur.Length > 0) list.Add(cur.ToString());

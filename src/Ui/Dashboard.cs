@@ -469,7 +469,7 @@ public static partial class Dashboard
         // and refreshes again instead of missing it.
         var key = ManifestKey(ws);
         List<StatusRow>? rows = null;
-        try { rows = StatusReport.Rows(ws, hashContent: false); }
+        try { rows = StatusReport.Rows(ws, readInventory: false); }
         catch (Exception ex) { Log.Debug("The manifest totals could not be read: " + ex.Message); }
         lock (Gate)
         {

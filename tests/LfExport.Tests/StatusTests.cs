@@ -65,8 +65,8 @@ public class StatusTests
         var ws = await Settled(h);
         static string Show(List<StatusRow> rows) =>
             string.Join("\n", rows.Select(r => $"{r.Index} {r.Documents} {r.Exported} {r.Issues} {r.ToDo} {r.Bytes}"));
-        var looked = StatusReport.Rows(ws, hashContent: true);
-        Assert.Equal(Show(looked), Show(StatusReport.Rows(ws, hashContent: false)));
+        var looked = StatusReport.Rows(ws, readInventory: true);
+        Assert.Equal(Show(looked), Show(StatusReport.Rows(ws, readInventory: false)));
         Assert.True(looked.Sum(r => r.ToDo) > 0 && looked.Sum(r => r.Issues) > 0);
         Assert.Equal(looked.Sum(r => r.Exported) * 100, looked.Sum(r => r.Bytes));
     }
