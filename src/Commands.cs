@@ -179,14 +179,14 @@ public static class Commands
             case "delta":
             {
                 // One pass that updates the inventory, then exports only what changed.
-                int inv2 = await new InventoryRunner(cfg, src, ws).RunAsync(refresh: true, true, ct);
+                int inv = await new InventoryRunner(cfg, src, ws).RunAsync(refresh: true, true, ct);
                 int expRes = await new Exporter(cfg, src, ws, lic).RunAsync(o.RetryFailed, o.OnlyTops, ct);
                 // On a hard failure, a license error, a pause or a cancel, reconcile is skipped
                 // and the inventory result is dropped.
                 if (expRes == Exit.HardFailure || expRes == Exit.LicenseError || expRes == Exit.Paused || expRes == Exit.Cancelled)
                     return expRes;
                 AutomaticReconcile(cfg, ws, ct);
-                return Worst(inv2, expRes);
+                return Worst(inv, expRes);
             }
             default: // run
             {

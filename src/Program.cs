@@ -292,9 +292,9 @@ internal static class Program
             return Exit.Success;
         }
 
-        var info2 = ScheduledTask.Query();
-        Log.Info(info2.Describe());
-        if (info2.Installed && info2.Program is not null) Log.Info("It runs: " + info2.Program + " " + info2.Arguments);
+        var current = ScheduledTask.Query();
+        Log.Info(current.Describe());
+        if (current.Installed && current.Program is not null) Log.Info("It runs: " + current.Program + " " + current.Arguments);
         // Null when no run has written a summary yet; only the task is shown then.
         var last = RunSummary.Read(new Engine.Workspace(cfg.OutputRoot));
         if (last is not null) Console.WriteLine("\n" + last.Text());
@@ -320,12 +320,12 @@ internal static class Program
                 throw new ConfigException("Api.Username is empty in config.json: set the export account first, then save its password.");
 
             // The environment variable, when set, is taken instead of a prompt.
-            string? entered = Environment.GetEnvironmentVariable(cfg.Api.PasswordEnv);
+            string? fromEnv = Environment.GetEnvironmentVariable(cfg.Api.PasswordEnv);
             string pw;
             // An empty variable counts as unset and falls through to the prompt.
-            if (!string.IsNullOrEmpty(entered))
+            if (!string.IsNullOrEmpty(fromEnv))
             {
-                pw = entered;
+                pw = fromEnv;
                 Log.Info("Taking the password from the " + cfg.Api.PasswordEnv + " environment variable.");
             }
             else

@@ -293,7 +293,7 @@ public static partial class Dashboard
         var rows = overview.Rows;
         // Read directly rather than from the cached views, so a password typed in the dashboard
         // shows up on the next poll.
-        var pw = !string.IsNullOrEmpty(_password);
+        var typedPassword = !string.IsNullOrEmpty(_password);
         var (logPath, logBytes, logLocked) = Log.FileState();
         return new
         {
@@ -301,8 +301,8 @@ public static partial class Dashboard
             configPath = _configPath,
             configError = v.CfgError,
             config = cfg == null ? null : ConfigView(cfg),
-            hasPassword = pw || (cfg != null && (v.HasEnvPassword || v.HasSavedPassword)),
-            passwordFrom = pw ? "dashboard" : cfg != null && v.HasEnvPassword ? "environment variable " + cfg.Api.PasswordEnv
+            hasPassword = typedPassword || (cfg != null && (v.HasEnvPassword || v.HasSavedPassword)),
+            passwordFrom = typedPassword ? "dashboard" : cfg != null && v.HasEnvPassword ? "environment variable " + cfg.Api.PasswordEnv
                          : cfg != null && v.HasSavedPassword ? "saved" : "none",
             passwordUsesSaved = cfg != null && v.HasSavedPassword,
             schedule = ScheduleView(),
@@ -406,7 +406,7 @@ public static partial class Dashboard
                     list.Add(new
                     {
                         name,
-                        report = files!.Contains("report.html") ? $"/reports/{name}/report.html?key={Key}" : null,
+                        report = files.Contains("report.html") ? $"/reports/{name}/report.html?key={Key}" : null,
                         pack = files.Contains("rights_request.html") ? $"/reports/{name}/rights_request.html?key={Key}" : null,
                         admin = files.Contains("admin_pack.html") ? $"/reports/{name}/admin_pack.html?key={Key}" : null,
                         files
@@ -449,8 +449,7 @@ public static partial class Dashboard
             if (stale && !running && !_overviewRefreshing)
             {
                 _overviewRefreshing = true;
-                var target = ws;
-                _ = Task.Run(() => RefreshOverview(target));
+                _ = Task.Run(() => RefreshOverview(ws));
             }
             return new OverviewView
             {
@@ -731,11 +730,11 @@ public static partial class Dashboard
         {
             if (req.Action == "remove")
             {
-                var was = ScheduledTask.Remove();
+                var removed = ScheduledTask.Remove();
                 var none = new ScheduleInfo { Available = ScheduledTask.Available, Installed = false };
                 SetSchedule(none);
-                Log.Info(was ? "Scheduled task removed from the dashboard." : "No scheduled task was installed.");
-                return new { ok = true, removed = was, schedule = none };
+                Log.Info(removed ? "Scheduled task removed from the dashboard." : "No scheduled task was installed.");
+                return new { ok = true, removed, schedule = none };
             }
             if (req.Action != "install") return new { ok = false, error = "Unknown action." };
 
